@@ -133,7 +133,7 @@ public sealed class MortarArticulation : MonoBehaviour
         Apply(_view.GetZDO().GetVec3(AnglesKey, Vector3.zero), false);
     }
 
-    internal void AimAt(Vector3 target, float gravity, bool instant)
+    internal void AimAt(Vector3 target, float gravity, bool instant = false)
     {
         if (!_bound || !_view || !_view.IsValid() || !_view.IsOwner())
         {
@@ -170,7 +170,7 @@ public sealed class MortarArticulation : MonoBehaviour
         }
     }
 
-    internal void AimAlong(Vector3 direction, bool instant)
+    internal void AimAlong(Vector3 direction, bool instant = false)
     {
         if (!_bound || !_view || !_view.IsValid() || !_view.IsOwner())
         {

@@ -1,0 +1,21 @@
+// Stand-in for BepInEx: the plug-in base class and its attributes, written from the mod's callers.
+using System;
+using UnityEngine;
+
+namespace BepInEx;
+
+public abstract class BaseUnityPlugin : MonoBehaviour;
+
+[AttributeUsage(AttributeTargets.Class)]
+public class BepInPlugin(string GUID, string Name, string Version) : Attribute
+{
+    public string GUID { get; } = GUID;
+    public string Name { get; } = Name;
+    public Version Version { get; } = new(Version);
+}
+
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public class BepInDependency(string DependencyGUID) : Attribute
+{
+    public string DependencyGUID { get; } = DependencyGUID;
+}
