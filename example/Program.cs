@@ -3,6 +3,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -11,7 +12,7 @@ using Object = UnityEngine.Object;
 static class Program
 {
     const float Frame = 0.02f;
-    static Player s_player;
+    static Player s_player, s_peer;
     static GameObject s_lastBuilt;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -21,7 +22,7 @@ static class Program
         Projectile.Launched += (p, from, v) => Say($"launched {p.name} from {V(from)} velocity {V(v)} ({v.magnitude:0.0} m/s)");
         Projectile.Hit += (p, point, water, spawned) => Say($"hit {p.name} at {V(point)} on {(water ? "water" : "ground")}{(spawned ? ", spawned " + spawned.name : "")}");
         ItemDrop.Dropped += d => Say($"dropped {d.m_itemData.m_dropPrefab?.name} x{d.m_itemData.m_stack} at {V(d.transform.position)}");
-        AudioSource.Played += (source, clip) => { if (!source.mute) Say($"sound {clip.name} at {V(source.transform.position)}"); };
+        AudioSource.Played += (source, clip) => { if (!source.mute) Say($"sound {clip.name} ({source.name}) at {V(source.transform.position)}"); };
         ZNetView.RpcSent += Say;
 
         new GameObject("_NetSceneRoot", typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem));
@@ -84,10 +85,32 @@ static class Program
             case "zones":
                 foreach (var zone in ZoneSystem.instance.m_zones.OrderBy(z => z.Key.x).ThenBy(z => z.Key.y))
                     Say($"zone {zone.Key} {zone.Value.m_mode}");
+                var synced = (System.Collections.Generic.Dictionary<string, string>)typeof(ZNet).GetField("m_serverSyncedPlayerData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZNet.instance);
+                var zdo = s_player.GetComponent<ZNetView>().GetZDO();
+                Say($"published focus: {(synced.TryGetValue("MortarMod.Focus", out var focus) ? focus : "none")}; player ZDO focus {V(zdo.GetVec3("mortar_focus_position", Vector3.zero))} until {zdo.GetFloat("mortar_focus_expiry"):0.00} (network time {ZNet.instance.GetTimeSeconds():0.00})");
+                break;
+            case "peer": // connects (or moves) peer UID at x, z with the "MortarMod.Focus" its game published; runs one frame
+                var peer = ZNet.instance.GetPeer(long.Parse(a[1])) ?? ZNet.instance.AddPeer(long.Parse(a[1]), Vector3.zero);
+                peer.m_refPos = new Vector3(F(a[2]), 32f, F(a[3]));
+                if (a.Length > 4) peer.m_serverSyncedPlayerData["MortarMod.Focus"] = a[4]; else peer.m_serverSyncedPlayerData.Remove("MortarMod.Focus");
+                int ghosts = ZoneSystem.instance.m_ghostZones.Count;
+                Run(Frame);
+                Say($"network time {ZNet.instance.GetTimeSeconds():0.00}, new ghost zones: {string.Join(" ", ZoneSystem.instance.m_ghostZones.Skip(ghosts))}, peer {a[1]} syncs {ZDOMan.instance.GetSyncList(peer.m_uid).Count} objects");
                 break;
             case "destroy": Hovered<WearNTear>()?.Destroy(); Run(Frame); break;
             case "remove": if (Hovered<Piece>() is { } piece) Say(s_player.RemovePiece(piece) ? "removed" : "cannot remove"); Run(Frame); break;
             case "lang": Localization.instance.SetLanguage(a[1]); Say("language " + Localization.instance.GetSelectedLanguage()); break;
+            case "open": if (Hovered<Container>() is { } box) foreach (var i in box.GetInventory().GetAllItems()) Say($"{i.m_dropPrefab.name} x{i.m_stack}"); break;
+            case "operator": Operator(new Vector3(F(a[1]), 0f, F(a[2])), a.Length > 3 ? F(a[3]) : 600f); break;
+            case "owner": // hands the hovered piece's ZDO to another peer (connected at the piece, so it keeps it)
+                if (Hovered<ZNetView>() is { } owned)
+                {
+                    long uid = long.Parse(a[1]);
+                    if (ZNet.instance.GetPeer(uid) == null) ZNet.instance.AddPeer(uid, owned.transform.position);
+                    owned.GetZDO().SetOwner(uid);
+                    Say($"{owned.name} owned by peer {uid}");
+                }
+                break;
             case "inventory": foreach (var i in inventory.GetAllItems()) Say($"{i.m_dropPrefab.name} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}"); break;
             default: Say("unknown command: " + a[0]); break;
         }
@@ -96,10 +119,31 @@ static class Program
     static void Screen()
     {
         var camera = Camera.main.transform;
-        Say($"camera at {V(camera.position)} looking {V(camera.forward)}");
+        Say($"camera at {V(camera.position)} looking {V(camera.forward)}, {Vector3.Distance(camera.position, s_player.GetEyePoint()):0.00} m from the player's eye");
+        Say($"player at {V(s_player.transform.position)}{(s_player.IsAttached() ? ", attached" : "")}");
+        if (MortarMod.MortarLogic.ActiveMortar is { } active) Say($"mortar {(active.FirstPerson ? "first-person" : "scope")} target {V(active.GetTargetPosition())}");
         foreach (var line in UIDump.Describe()) Say("ui " + line);
-        foreach (var lines in Object.FindObjectsOfType<LineRenderer>().Where(l => l.enabled && l.positionCount > 0))
-            Say($"drawn {lines.name}: {lines.positionCount} points around {V(Enumerable.Range(0, lines.positionCount).Aggregate(Vector3.zero, (s, i) => s + lines.GetPosition(i)) / lines.positionCount)}");
+        foreach (var group in Object.FindObjectsOfType<LineRenderer>().Where(l => l.enabled && l.positionCount > 0).GroupBy(l => l.transform.root.name))
+        {
+            var points = group.SelectMany(l => Enumerable.Range(0, l.positionCount).Select(l.GetPosition)).ToList();
+            Say($"drawn {group.Key}: {group.Count()} lines around {V(points.Aggregate(Vector3.zero, (s, p) => s + p) / points.Count)}");
+        }
+        foreach (var fx in Object.FindObjectsOfType<ParticleSystem>()) Say($"effect {fx.name} at {V(fx.transform.position)}{(fx.transform.parent ? " on " + fx.transform.parent.name : "")}");
+        foreach (var sound in Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying && !s.mute)) Say($"playing {sound.clip.name} ({sound.name}) volume {sound.volume:0.00}");
+    }
+
+    // Another peer's player (session 2) at x, z, their ZDO marking them as a mortar operator for the given seconds.
+    static void Operator(Vector3 at, float seconds)
+    {
+        at.y = ZoneSystem.instance.GetGroundHeight(at);
+        (ZNet.instance.GetPeer(2) ?? ZNet.instance.AddPeer(2, at)).m_refPos = at;
+        if (!s_peer) s_peer = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
+        s_peer.transform.position = at;
+        var zdo = s_peer.GetComponent<ZNetView>().GetZDO();
+        zdo.SetOwner(2);
+        zdo.Set("mortar_operator_until_v1", (long)ZNet.instance.GetTimeSeconds() + (long)seconds);
+        Run(Frame);
+        Say($"peer 2's player at {V(at)}, operating a mortar for {seconds:0} s");
     }
 
     static void Pointer(string[] a, int buttonAt, Func<PointerEventData.InputButton, GameObject> send)

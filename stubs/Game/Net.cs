@@ -178,6 +178,7 @@ public class ZDOMan
     }
 
     // Takes the unowned (or stranded) objects in uid's active area and lets go of its objects just outside it.
+    // Non-persistent objects (players, shells) stay with the session that made them.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
@@ -186,6 +187,7 @@ public class ZDOMan
         FindSectorObjects(zone, new SimulationDistance(Distance.NearSimulationDistance + 1, 0, false), near, null);
         foreach (var zdo in near)
         {
+            if (!zdo.Persistent) continue;
             bool active = ZNetScene.PointInsideActiveArea(zone, zdo.GetPosition());
             if (zdo.GetOwner() == uid) { if (!active) zdo.SetOwner(0); }
             else if (active && (!zdo.HasOwner() || !IsInPeerActiveArea(zdo.GetPosition(), zdo.GetOwner()))) zdo.SetOwner(uid);
