@@ -70,7 +70,7 @@ static class Program
             case "hover":
                 var hovered = s_player.HoverNearest();
                 Run(Frame);
-                Say(hovered ? $"hover {hovered.GetComponent<Hoverable>()?.GetHoverName()}: {Hud.instance.m_hoverName.text}" : "nothing to hover");
+                Say(hovered ? $"hover {Localization.instance.Localize(hovered.GetComponent<Hoverable>()?.GetHoverName())}: {Hud.instance.m_hoverName.text}" : "nothing to hover");
                 break;
             case "down": Input.SetKey(Key(a[1]), true); Run(Frame); break;
             case "up": Input.SetKey(Key(a[1]), false); Run(Frame); break;
