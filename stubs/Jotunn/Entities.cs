@@ -11,7 +11,6 @@ public class CustomPiece(GameObject prefab, bool fixReference, PieceConfig confi
 {
     public GameObject PiecePrefab { get; } = prefab;
     public Piece Piece { get; } = prefab.GetComponent<Piece>();
-    public bool FixReference = fixReference;
     internal PieceConfig Config = config;
 }
 

@@ -6,16 +6,12 @@ using UnityEngine;
 
 namespace Jotunn.Utils;
 
-public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
+public enum CompatibilityLevel { EveryoneMustHaveMod = 1 }
 
-public enum VersionStrictness { None, Minor }
+public enum VersionStrictness { Minor = 1 }
 
 [AttributeUsage(AttributeTargets.Class)]
-public class NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) : Attribute
-{
-    public CompatibilityLevel EnforceModOnClients { get; } = enforceModOnClients;
-    public VersionStrictness EnforceSameVersion { get; } = enforceSameVersion;
-}
+public class NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) : Attribute;
 
 public static class AssetUtils
 {

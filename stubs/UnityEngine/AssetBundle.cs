@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 
 namespace UnityEngine;
 
@@ -19,7 +18,6 @@ public class AssetBundle : Object
     readonly Dictionary<string, List<string>> _sources = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, GameObject> _built = new(StringComparer.OrdinalIgnoreCase);
 
-    public static AssetBundle LoadFromMemory(byte[] binary) => Parse(Encoding.UTF8.GetString(binary));
     public static AssetBundle LoadFromStream(Stream stream) => Parse(new StreamReader(stream).ReadToEnd());
 
     // Null, as Unity answers, when the data is no bundle.
@@ -72,7 +70,7 @@ public class AssetBundle : Object
                 }
             var n = head.Skip(head.Length > 1 && head[1] == "@" ? 2 : head.Length).Select(Number).ToArray();
             if (n.Length >= 3) t.localPosition = Vector(n, 0);
-            if (n.Length >= 6) t.localEulerAngles = Vector(n, 3);
+            if (n.Length >= 6) t.localRotation = Quaternion.Euler(Vector(n, 3));
             if (n.Length >= 9) t.localScale = Vector(n, 6);
             if (parts.Length < 2) continue;
             foreach (var spec in parts[1].Split((char[])null, StringSplitOptions.RemoveEmptyEntries))

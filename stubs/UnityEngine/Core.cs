@@ -11,8 +11,6 @@ namespace UnityEngine;
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class RequireComponent(Type type) : Attribute { public Type m_Type0 = type; }
-public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
-public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
 public class Object
 {
@@ -21,7 +19,6 @@ public class Object
     internal bool _destroyed;
     string _name = "";
     public virtual string name { get => _name; set => _name = value ?? ""; }
-    public HideFlags hideFlags { get; set; }
     public int GetInstanceID() => _id;
     public override string ToString() => name;
 
@@ -36,23 +33,16 @@ public class Object
     {
         if (Alive(obj)) StubEngine.ScheduleDestroy(obj, Time.time + t);
     }
-    public static void DestroyImmediate(Object obj) { if (Alive(obj)) StubEngine.DestroyNow(obj); }
-    public static void DontDestroyOnLoad(Object target) { }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, false);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
         (T)Clone(original, parent, null, worldPositionStays);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         (T)Clone(original, null, (position, rotation), true);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        (T)Clone(original, parent, (position, rotation), true);
-    public static Object Instantiate(Object original) => Clone(original, null, null, false);
 
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-        StubEngine.SceneObjects().Where(g => includeInactive || g.activeInHierarchy)
+    public static T[] FindObjectsOfType<T>() where T : Object =>
+        StubEngine.SceneObjects().Where(g => g.activeInHierarchy)
             .SelectMany(g => typeof(GameObject).IsAssignableFrom(typeof(T)) ? new Object[] { g } : g._components.ToArray())
             .OfType<T>().ToArray();
 
@@ -179,11 +169,9 @@ public class GameObject : Object
     }
 
     public Transform transform => (Transform)_components[0];
-    public GameObject gameObject => this;
     public bool activeSelf => _activeSelf;
     public bool activeInHierarchy => _activeSelf && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
     public bool isInScene => transform.root.gameObject._inScene;
-    public bool CompareTag(string t) => tag == t;
 
     public void SetActive(bool value)
     {
@@ -239,9 +227,7 @@ public class GameObject : Object
 
     public Component GetComponent(Type type) => _components.FirstOrDefault(c => !c._destroyed && type.IsInstanceOfType(c));
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T[] GetComponents<T>() => _components.Where(c => !c._destroyed).OfType<T>().ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
     {
@@ -249,7 +235,6 @@ public class GameObject : Object
         Collect(this, list, includeInactive);
         return list.ToArray();
     }
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(this, results, includeInactive); }
     static void Collect<T>(GameObject go, List<T> list, bool includeInactive)
     {
         if (!includeInactive && !go.activeInHierarchy) return;
@@ -262,17 +247,8 @@ public class GameObject : Object
             if (t.gameObject.GetComponent(typeof(T)) is Component found) return (T)(object)found;
         return default;
     }
-    public T[] GetComponentsInParent<T>(bool includeInactive = false)
-    {
-        var list = new List<T>();
-        for (var t = transform; t != null; t = t._parent) list.AddRange(t.gameObject.GetComponents<T>());
-        return list.ToArray();
-    }
 
     public void SendMessage(string methodName) { foreach (var c in _components.ToArray()) if (c is Behaviour b ? b.isActiveAndEnabled : true) c.Send(methodName); }
-    public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName);
-
-    public static GameObject Find(string name) => StubEngine.SceneObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
 }
 
 internal enum LifeStage { Awake = 1, Start = 2 }
@@ -284,7 +260,6 @@ public class Component : Object
     public GameObject gameObject => _gameObject;
     public Transform transform => _gameObject?.transform;
     public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
-    public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
     public bool CompareTag(string t) => _gameObject.tag == t;
 
     internal bool Ran(LifeStage s) => (_stages & s) != 0;
@@ -298,16 +273,11 @@ public class Component : Object
     }
     internal void Send(string message) => StubEngine.Call(this, message);
 
-    public Component GetComponent(Type type) => _gameObject.GetComponent(type);
     public T GetComponent<T>() => _gameObject.GetComponent<T>();
-    public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
     public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInChildren(includeInactive, results);
     public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
     public void SendMessage(string methodName) => _gameObject.SendMessage(methodName);
 }
 
@@ -327,22 +297,9 @@ public class Behaviour : Component
     public bool isActiveAndEnabled => _enabled && _gameObject != null && _gameObject.activeInHierarchy && !_destroyed;
 }
 
-public class MonoBehaviour : Behaviour
-{
-    public void Invoke(string methodName, float time) => StubEngine.Later(this, methodName, time, -1f);
-    public void InvokeRepeating(string methodName, float time, float repeatRate) => StubEngine.Later(this, methodName, time, repeatRate);
-    public void CancelInvoke() => StubEngine.CancelLater(this, null);
-    public void CancelInvoke(string methodName) => StubEngine.CancelLater(this, methodName);
-    public bool IsInvoking(string methodName) => StubEngine.IsLater(this, methodName);
-    public Coroutine StartCoroutine(IEnumerator routine) => StubEngine.StartRoutine(this, routine);
-    public void StopAllCoroutines() => StubEngine.StopRoutines(this);
-}
+public class MonoBehaviour : Behaviour { }
 
-public sealed class Coroutine { internal IEnumerator Routine; internal MonoBehaviour Owner; internal float WaitUntil; }
-public class YieldInstruction { }
-public sealed class WaitForSeconds(float seconds) : YieldInstruction { internal readonly float Seconds = seconds; }
-
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Vector3 _localPosition;
     internal Quaternion _localRotation = Quaternion.identity;
@@ -350,16 +307,14 @@ public class Transform : Component, IEnumerable
     internal Transform _parent;
     internal readonly List<Transform> _children = new();
 
-    public Transform parent { get => _parent; set => SetParent(value, true); }
+    public Transform parent => _parent;
     public Transform root => _parent == null ? this : _parent.root;
     public int childCount => _children.Count;
     public Transform GetChild(int index) => _children[index];
-    public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
     public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
     public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
     public Vector3 localScale { get => _localScale; set => _localScale = value; }
-    public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
     public Vector3 position
     {
         get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
@@ -370,29 +325,19 @@ public class Transform : Component, IEnumerable
         get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
         set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
     public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+    public Vector3 forward => rotation * Vector3.forward;
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-    public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation) { localPosition = position; _localRotation = rotation; }
     public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
     public Vector3 InverseTransformPoint(Vector3 p) => Divide(Quaternion.Inverse(rotation) * (p - position), lossyScale);
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 InverseTransformVector(Vector3 v) => Divide(Quaternion.Inverse(rotation) * v, lossyScale);
     static Vector3 Divide(Vector3 v, Vector3 s) => new(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
-
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp) { if (worldPosition != position) rotation = Quaternion.LookRotation(worldPosition - position, worldUp); }
-    public void LookAt(Transform target) => LookAt(target.position);
-    public void Rotate(Vector3 eulers) => _localRotation = _localRotation * Quaternion.Euler(eulers);
-    public void Rotate(Vector3 axis, float angle) => _localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
-    public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-    public void Translate(Vector3 translation) => position += TransformDirection(translation);
 
     public bool IsChildOf(Transform parent)
     {
@@ -400,7 +345,6 @@ public class Transform : Component, IEnumerable
         return false;
     }
 
-    public void SetParent(Transform parent) => SetParent(parent, true);
     public void SetParent(Transform parent, bool worldPositionStays)
     {
         if (parent == _parent) return;
@@ -415,12 +359,10 @@ public class Transform : Component, IEnumerable
             var ps = parent == null ? Vector3.one : parent.lossyScale;
             _localScale = Divide(scale, ps);
         }
-        OnParentChanged();
         if (!wasActive && gameObject.activeInHierarchy) gameObject.Activate();
         else if (wasActive && !gameObject.activeInHierarchy)
             foreach (var b in gameObject.GetComponentsInChildren<Behaviour>(true)) if (b.Ran(LifeStage.Awake) && b._enabled) b.Send("OnDisable");
     }
-    protected virtual void OnParentChanged() { }
 
     public Transform Find(string path)
     {
@@ -429,55 +371,27 @@ public class Transform : Component, IEnumerable
             if ((t = t._children.FirstOrDefault(c => c.name == part)) == null) return null;
         return t;
     }
-    public int GetSiblingIndex() => _parent?._children.IndexOf(this) ?? 0;
-    public void SetSiblingIndex(int index)
+    public void SetAsLastSibling()
     {
         if (_parent == null) return;
         _parent._children.Remove(this);
-        _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
+        _parent._children.Add(this);
     }
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null); }
 }
 
 public static class Time
 {
     public static float time { get; internal set; }
     public static float unscaledTime => time;
-    public static float realtimeSinceStartup => time;
     public static float deltaTime { get; internal set; }
-    public static float unscaledDeltaTime => deltaTime;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float fixedTime { get; internal set; }
-    public static float timeScale { get; set; } = 1f;
+    public static float fixedDeltaTime { get; } = 0.02f;
     public static int frameCount { get; internal set; }
-}
-
-public static class Application
-{
-    public static bool isPlaying => true;
-    public static bool isBatchMode => false;
-    public static string persistentDataPath => System.IO.Path.GetTempPath();
-    public static bool isFocused => true;
-}
-
-public static class Debug
-{
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
-    public static void LogError(object message) => Console.WriteLine("[Error] " + message);
 }
 
 public struct LayerMask
 {
     static readonly string[] Names = ["Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle", "", "", "smoke", "viewblock", "WaterVolume", "Hidden", "", "", "", "skybox"];
-    public int value;
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static implicit operator LayerMask(int value) => new() { value = value };
     public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-    public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
 }
 
 // The frame loop: the host calls Step for each frame, as the engine's player loop would.
@@ -486,18 +400,16 @@ public static class StubEngine
     static readonly List<GameObject> Roots = new();
     static readonly List<Component> Live = new();
     static readonly List<(Object obj, float at)> Doomed = new();
-    static readonly List<(MonoBehaviour owner, string method, float at, float repeat)> Invokes = new();
-    static readonly List<Coroutine> Routines = new();
     static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
-    static float s_fixedAccumulator;
+    static float s_fixedAccumulator, s_fixedTime;
 
-    /// <summary>Raised when a lifecycle call throws; the frame goes on, as in Unity. Default: printed.</summary>
-    public static Action<Exception> OnException = e => Console.WriteLine("[Exception] " + e);
+    // A lifecycle call that throws is printed; the frame goes on, as in Unity.
+    static void OnException(Exception e) => Console.WriteLine("[Exception] " + e);
 
     internal static void AddRoot(GameObject go) { if (go._inScene && !Roots.Contains(go)) Roots.Add(go); }
     internal static void RemoveRoot(GameObject go) => Roots.Remove(go);
     internal static void Register(Component c) => Live.Add(c);
-    /// <summary>Takes a root object out of the scene, as a prefab asset: nothing of it runs or is found.</summary>
+    // Takes a root object out of the scene, as a prefab asset: nothing of it runs or is found.
     public static void MakeAsset(GameObject root) { Roots.Remove(root); root._inScene = false; }
     public static IEnumerable<GameObject> SceneObjects()
     {
@@ -520,15 +432,11 @@ public static class StubEngine
             Methods[(type, message)] = m;
         }
         if (m == null) return;
-        try
-        {
-            var result = m.Invoke(c, null);
-            if (result is IEnumerator routine && c is MonoBehaviour mb) StartRoutine(mb, routine);
-        }
+        try { m.Invoke(c, null); }
         catch (TargetInvocationException e) { OnException(e.InnerException); }
     }
 
-    /// <summary>Runs one frame of dt seconds: Start, FixedUpdate steps, Update, LateUpdate, rendering, destruction.</summary>
+    // Runs one frame of dt seconds: Start, FixedUpdate steps, Update, LateUpdate, rendering, destruction.
     public static void Step(float dt)
     {
         Time.frameCount++;
@@ -539,15 +447,13 @@ public static class StubEngine
         while (s_fixedAccumulator >= Time.fixedDeltaTime - 1e-5f)
         {
             s_fixedAccumulator -= Time.fixedDeltaTime;
-            Time.fixedTime += Time.fixedDeltaTime;
-            Time.time = Time.fixedTime;
+            Time.time = s_fixedTime += Time.fixedDeltaTime;
             Time.deltaTime = Time.fixedDeltaTime;
             foreach (var c in Running()) if (c.Ran(LifeStage.Start)) c.Send("FixedUpdate");
         }
         Time.time = frameEnd;
         Time.deltaTime = dt;
         foreach (var c in Running()) if (c.Ran(LifeStage.Start)) c.Send("Update");
-        RunLater();
         foreach (var c in Running()) if (c.Ran(LifeStage.Start)) c.Send("LateUpdate");
         Camera.RenderAll();
         foreach (var (obj, _) in Doomed.Where(d => d.at <= Time.time).ToArray()) DestroyNow(obj);
@@ -579,38 +485,7 @@ public static class StubEngine
                 c.Send("OnDestroy");
             }
             if (c is not Transform) c.gameObject._components.Remove(c);
-            Invokes.RemoveAll(i => i.owner == (object)c);
-            Routines.RemoveAll(r => r.Owner == (object)c);
         }
         obj._destroyed = true;
-    }
-
-    internal static void Later(MonoBehaviour owner, string method, float delay, float repeat) => Invokes.Add((owner, method, Time.time + delay, repeat));
-    internal static void CancelLater(MonoBehaviour owner, string method) => Invokes.RemoveAll(i => i.owner == (object)owner && (method == null || i.method == method));
-    internal static bool IsLater(MonoBehaviour owner, string method) => Invokes.Any(i => i.owner == (object)owner && i.method == method);
-    internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
-    {
-        var co = new Coroutine { Routine = routine, Owner = owner };
-        Routines.Add(co);
-        Advance(co);
-        return co;
-    }
-    internal static void StopRoutines(MonoBehaviour owner) => Routines.RemoveAll(r => r.Owner == (object)owner);
-    static void Advance(Coroutine co)
-    {
-        if (!co.Routine.MoveNext()) { Routines.Remove(co); return; }
-        co.WaitUntil = co.Routine.Current is WaitForSeconds w ? Time.time + w.Seconds : Time.time + 1e-4f;
-    }
-    static void RunLater()
-    {
-        foreach (var i in Invokes.Where(i => i.at <= Time.time).ToArray())
-        {
-            Invokes.Remove(i);
-            if (!i.owner) continue;
-            if (i.repeat >= 0) Invokes.Add((i.owner, i.method, i.at + Math.Max(i.repeat, 0.001f), i.repeat));
-            if (i.owner.isActiveAndEnabled) i.owner.Send(i.method);
-        }
-        foreach (var co in Routines.Where(r => r.WaitUntil <= Time.time).ToArray())
-            if (co.Owner && co.Owner.isActiveAndEnabled) try { Advance(co); } catch (Exception e) { Routines.Remove(co); OnException(e); }
     }
 }

@@ -10,13 +10,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-public enum ParticleSystemSimulationSpace { Local, World, Custom }
+public enum FilterMode { Point, Bilinear }
+public enum TextureWrapMode { Clamp = 1 }
+public enum TextureFormat { RGBA32 = 4 }
+public enum ParticleSystemSimulationSpace { Local }
 public enum HumanBodyBones { Hips }
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
+public enum AudioRolloffMode { Linear = 1 }
 
 public static class QualitySettings { public static float lodBias = 1f; }
 // A client with a graphics device; a test may set Null to play a headless server.
@@ -45,20 +45,8 @@ public class Mesh : Object
     public Vector2[] uv = [];
     public int[] triangles = [];
     public Bounds bounds;
-    public int vertexCount => vertices.Length;
     public void RecalculateBounds() => bounds = Geometry.Of(vertices);
     public void RecalculateTangents() { }
-    public void RecalculateNormals()
-    {
-        normals = new Vector3[vertices.Length];
-        for (int i = 0; i + 2 < triangles.Length; i += 3)
-        {
-            int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-            var n = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
-            normals[a] += n; normals[b] += n; normals[c] += n;
-        }
-        for (int i = 0; i < normals.Length; i++) normals[i] = normals[i].normalized;
-    }
 
     // A box of the given size centred on the origin: 8 corners, 12 triangles wound clockwise from outside.
     public static Mesh Box(Vector3 size)
@@ -67,7 +55,6 @@ public class Mesh : Object
         m.vertices = Enumerable.Range(0, 8).Select(i => Vector3.Scale(size, new Vector3((i & 1) - .5f, (i >> 1 & 1) - .5f, (i >> 2 & 1) - .5f))).ToArray();
         const string quads = "267301541375046245760231";
         m.triangles = Enumerable.Range(0, 6).SelectMany(f => new[] { 0, 1, 2, 0, 2, 3 }.Select(k => quads[f * 4 + k] - '0')).ToArray();
-        m.RecalculateNormals();
         m.RecalculateBounds();
         return m;
     }
@@ -99,7 +86,6 @@ public class LineRenderer : Renderer
     public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, value); }
     public Vector3 GetPosition(int index) => _positions[index];
     public void SetPositions(Vector3[] positions) => Array.Copy(positions, _positions, Math.Min(positions.Length, _positions.Length));
-    public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, _positions.Length); Array.Copy(_positions, positions, n); return n; }
 }
 
 // Property stores of materials and property blocks, keyed by Shader.PropertyToID.
@@ -125,7 +111,6 @@ public class Material : Object
     static int Id(string name) => Shader.PropertyToID(name);
     public float GetFloat(string name) => _p.Get<float>(Id(name));
     public void SetFloat(string name, float value) => _p.p[Id(name)] = value;
-    public Vector4 GetVector(string name) => _p.Get<Vector4>(Id(name));
     public void SetVector(string name, Vector4 value) => _p.p[Id(name)] = value;
     public Texture GetTexture(string name) => _p.Get<Texture>(Id(name));
     public void SetTexture(string name, Texture value) => _p.p[Id(name)] = value;
@@ -150,7 +135,6 @@ public class Shader : Object
     public static Vector4 GetGlobalVector(int id) => Globals.TryGetValue(id, out var v) && v is Vector4 x ? x : default;
     public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
     public static void SetGlobalTexture(string name, Texture value) => Globals[PropertyToID(name)] = value;
-    public static Texture GetGlobalTexture(string name) => Globals.TryGetValue(PropertyToID(name), out var v) ? v as Texture : null;
 }
 
 public class Texture : Object
@@ -165,10 +149,6 @@ public class Texture : Object
 public class Texture2D : Texture
 {
     public TextureFormat format;
-    public bool isReadable = true;
-    Color[] _pixels;
-    // Allocated when first used.
-    internal Color[] pixels => _pixels ??= new Color[width * height];
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
         : this(width, height, textureFormat, mipChain ? -1 : 1, linear) { }
@@ -177,10 +157,9 @@ public class Texture2D : Texture
         this.width = width; this.height = height; format = textureFormat; isDataSRGB = !linear;
         mipmapCount = mipCount > 0 ? mipCount : 1 + (int)Math.Log(Math.Max(1, Math.Max(width, height)), 2);
     }
-    public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-    public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-    public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
-    public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => isReadable &= !makeNoLongerReadable;
+    // No pixels are kept: nothing reads them back.
+    public void SetPixels32(Color32[] colors) { }
+    public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 }
 
 public class RenderTexture : Texture
@@ -190,26 +169,19 @@ public class RenderTexture : Texture
 
 public class Sprite : Object
 {
-    public Texture2D texture;
-    public Rect rect;
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-        new() { texture = texture, rect = rect, name = texture ? texture.name : "" };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new() { name = texture ? texture.name : "" };
 }
 
 public static class Graphics
 {
-    public static void CopyTexture(Texture src, Texture dst)
-    {
-        if (src is Texture2D s && dst is Texture2D d && s.pixels.Length == d.pixels.Length) Array.Copy(s.pixels, d.pixels, s.pixels.Length);
-    }
+    public static void CopyTexture(Texture src, Texture dst) { }
 }
 
 public class Camera : Behaviour
 {
-    public float fieldOfView = 60f, nearClipPlane = .3f, farClipPlane = 1000f;
-    public RenderTexture targetTexture;
-    public int pixelWidth => targetTexture ? targetTexture.width : Screen.width;
-    public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;
+    public float fieldOfView = 60f;
+    public int pixelWidth => Screen.width;
+    public int pixelHeight => Screen.height;
     public float aspect => (float)pixelWidth / pixelHeight;
 
     // The enabled camera tagged MainCamera, else the first enabled camera in the scene.
@@ -238,19 +210,12 @@ public class Camera : Behaviour
         var v = WorldToViewportPoint(position);
         return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
     }
-    public Vector3 ViewportToWorldPoint(Vector3 position) =>
-        transform.position + transform.rotation * new Vector3((position.x * 2 - 1) * Tan * aspect * position.z, (position.y * 2 - 1) * Tan * position.z, position.z);
-    public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
 }
 
 public struct LOD
 {
     public float screenRelativeTransitionHeight;
-    public Renderer[] renderers;
-    public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) : this()
-    {
-        this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers;
-    }
+    public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) => this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
 }
 
 public class LODGroup : Component
@@ -277,8 +242,7 @@ public class ParticleSystem : Component
 
 public class Collider : Component
 {
-    public bool enabled = true, isTrigger;
-    public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+    public bool isTrigger;
     public Bounds bounds => Geometry.World(transform, Local);
     protected virtual Bounds Local => default;
 }
@@ -289,15 +253,11 @@ public class BoxCollider : Collider
     protected override Bounds Local => new(center, size);
 }
 
-public class Rigidbody : Component
-{
-    public Vector3 velocity;
-    public bool isKinematic, useGravity = true;
-}
+public class Rigidbody : Component { }
 
 public struct RaycastHit
 {
-    public Vector3 point, normal;
+    public Vector3 point;
     public float distance;
     public Collider collider;
 }
@@ -313,17 +273,15 @@ public static class Physics
 
 public struct AnimatorStateInfo
 {
-    internal string state;
-    public bool IsName(string name) => name == state;
+    public bool IsName(string name) => false;
 }
 
 public class Animator : Behaviour
 {
     public bool isHuman;
-    public string state = "";
     public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
     public bool IsInTransition(int layerIndex) => false;
-    public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new() { state = state };
+    public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
 }
 
 public class AudioClip : Object

@@ -17,7 +17,7 @@ public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventDa
 
 public class PointerEventData
 {
-    public enum InputButton { Left, Right, Middle }
+    public enum InputButton { Left, Middle = 2 }
     public PointerEventData(EventSystem eventSystem) { }
     public Vector2 position, delta, scrollDelta;
     public InputButton button;
@@ -33,7 +33,7 @@ public class EventSystem : UIBehaviour
     {
         var data = Data(position, PointerEventData.InputButton.Left);
         data.delta = position - _pointer;
-        _pointer = Input.mousePosition = position;
+        _pointer = position;
         return Send<IPointerMoveHandler>(position, h => h.OnPointerMove(data));
     }
 
@@ -64,7 +64,7 @@ public class EventSystem : UIBehaviour
             foreach (var h in Handlers<IBeginDragHandler>(target.transform)) h.OnBeginDrag(data);
             foreach (var h in Handlers<IDragHandler>(target.transform)) h.OnDrag(data);
         }
-        _pointer = Input.mousePosition = position + delta;
+        _pointer = position + delta;
         return target;
     }
 

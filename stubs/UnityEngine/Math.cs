@@ -18,21 +18,12 @@ public struct Vector2 : IEquatable<Vector2>
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => (float)Math.Sqrt(sqrMagnitude);
     public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public void Normalize() => this = normalized;
-    public void Set(float x, float y) { this.x = x; this.y = y; }
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public static Vector2 Min(Vector2 a, Vector2 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.x / b.x, a.y / b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -63,8 +54,6 @@ public struct Vector3 : IEquatable<Vector3>
     public float magnitude => (float)Math.Sqrt(sqrMagnitude);
     public Vector3 normalized => Normalize(this);
     public void Normalize() => this = Normalize(this);
-    public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
     public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > kEpsilon ? v / m : zero; }
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -74,11 +63,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-    {
-        Vector3 d = target - current; float m = d.magnitude;
-        return m <= maxDistanceDelta || m == 0 ? target : current + d / m * maxDistanceDelta;
-    }
     public static Vector3 ClampMagnitude(Vector3 v, float maxLength) => v.sqrMagnitude > maxLength * maxLength ? v.normalized * maxLength : v;
     public static Vector3 Project(Vector3 v, Vector3 onNormal)
     {
@@ -91,11 +75,8 @@ public struct Vector3 : IEquatable<Vector3>
         float d = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
         return d < 1e-15f ? 0 : (float)Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1, 1)) * Mathf.Rad2Deg;
     }
-    // Positive when turning from 'from' to 'to' is clockwise seen from the tip of 'axis' (left-handed).
-    public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
@@ -113,60 +94,45 @@ public struct Vector4
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
-    public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
     public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0, 0);
-    public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
 }
 
 public static class Mathf
 {
     public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
-    public const float Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity, Epsilon = float.Epsilon;
+    public const float Epsilon = float.Epsilon;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Tan(float f) => (float)Math.Tan(f);
     public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
-    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float f) => (float)Math.Exp(f);
-    public static float Log(float f) => (float)Math.Log(f);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (var f in v) m = f < m ? f : m; return m; }
     public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (var f in v) m = f > m ? f : m; return m; }
     public static float Sign(float f) => f >= 0 ? 1 : -1;
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
     public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-    public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
     public static float MoveTowards(float current, float target, float maxDelta) => Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
     public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
-    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
     public static float MoveTowardsAngle(float current, float target, float maxDelta)
     {
         float d = DeltaAngle(current, target);
         return -maxDelta < d && d < maxDelta ? target : MoveTowards(current, current + d, maxDelta);
     }
     internal static string Format(string f, params float[] v) => "(" + string.Join(", ", Array.ConvertAll(v, e => e.ToString(f, CultureInfo.InvariantCulture))) + ")";
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-37f);
 }
 
 public struct Rect
@@ -174,18 +140,14 @@ public struct Rect
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
-    public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
-    public Vector2 center { get => new(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
-    public Vector2 min { get => new(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-    public Vector2 max { get => new(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
-    public float xMin { get => x; set { width += x - value; x = value; } }
-    public float yMin { get => y; set { height += y - value; y = value; } }
-    public float xMax { get => x + width; set => width = value - x; }
-    public float yMax { get => y + height; set => height = value - y; }
+    public Vector2 size => new(width, height);
+    public Vector2 center => new(x + width / 2f, y + height / 2f);
+    public Vector2 min => new(xMin, yMin);
+    public float xMin => x;
+    public float yMin => y;
+    public float xMax => x + width;
+    public float yMax => y + height;
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public bool Contains(Vector3 p) => Contains((Vector2)p);
-    public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
@@ -193,13 +155,11 @@ public struct Bounds
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-    public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
+    public Vector3 size => extents * 2f;
+    public Vector3 min => center - extents;
+    public Vector3 max => center + extents;
     public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.y >= a.y && p.z >= a.z && p.x <= b.x && p.y <= b.y && p.z <= b.z; }
 }
 
 public struct Color : IEquatable<Color>
@@ -208,20 +168,7 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1) { }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
     public static Color clear => new(0, 0, 0, 0);
-    public static Color red => new(1, 0, 0);
-    public static Color green => new(0, 1, 0);
-    public static Color yellow => new(1, 0.92156863f, 0.015686275f);
-    public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return x + (y - x) * t; }
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
-    public static Color operator *(float d, Color x) => x * d;
-    public static Color operator /(Color x, float d) => new(x.r / d, x.g / d, x.b / d, x.a / d);
-    public static bool operator ==(Color x, Color y) => x.Equals(y);
-    public static bool operator !=(Color x, Color y) => !x.Equals(y);
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color c && Equals(c);
     public override int GetHashCode() => (r, g, b, a).GetHashCode();
@@ -234,19 +181,15 @@ public struct Color32
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
     public static implicit operator Color32(Color c) => new(B(c.r), B(c.g), B(c.b), B(c.a));
-    public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }
 
-// A fixed seed so runs are repeatable; InitState reseeds.
+// A fixed seed so runs are repeatable.
 public static class Random
 {
-    static System.Random _rng = new(12345);
-    public static void InitState(int seed) => _rng = new System.Random(seed);
+    static readonly System.Random _rng = new(12345);
     public static float value => (float)_rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => max > min ? _rng.Next(min, max) : min;
     public static Vector2 insideUnitCircle { get { float t = value * 2f * Mathf.PI, r = Mathf.Sqrt(value); return new(r * Mathf.Cos(t), r * Mathf.Sin(t)); } }
-    public static Vector3 onUnitSphere { get { float z = Range(-1f, 1f), t = value * 2f * Mathf.PI, r = Mathf.Sqrt(1 - z * z); return new(r * Mathf.Cos(t), r * Mathf.Sin(t), z); } }
-    public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
 }

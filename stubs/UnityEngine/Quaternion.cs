@@ -24,8 +24,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return v + q.w * t + Vector3.Cross(u, t);
     }
 
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - kEpsilon;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n > 0 ? new(-q.x / n, -q.y / n, -q.z / n, q.w / n) : identity; }
     public static Quaternion Normalize(Quaternion q)
@@ -33,8 +31,6 @@ public struct Quaternion : IEquatable<Quaternion>
         float m = (float)Math.Sqrt(Dot(q, q));
         return m < Mathf.Epsilon ? identity : new(q.x / m, q.y / m, q.z / m, q.w / m);
     }
-    public Quaternion normalized => Normalize(this);
-    public void Normalize() => this = Normalize(this);
 
     public static float Angle(Quaternion a, Quaternion b)
     {
@@ -72,7 +68,6 @@ public struct Quaternion : IEquatable<Quaternion>
             else ey = Math.Atan2(-2 * (x * z - w * y), 1 - 2 * (y * y + z * z)); // gimbal lock: z folds into y
             return new(Wrap(ex), Wrap(ey), Wrap(ez));
         }
-        set => this = Euler(value);
     }
     static float Wrap(double r) { float a = (float)(r * 180 / Math.PI % 360); if (a < 0) a += 360f; return a >= 360f ? 0 : a; }
 
@@ -125,11 +120,6 @@ public struct Quaternion : IEquatable<Quaternion>
             wa = (float)(Math.Sin((1 - t) * th) / s); wb = (float)(Math.Sin(t * th) / s);
         }
         return Normalize(new(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t); float s = Dot(a, b) < 0 ? -t : t, u = 1f - t;
-        return Normalize(new(a.x * u + b.x * s, a.y * u + b.y * s, a.z * u + b.z * s, a.w * u + b.w * s));
     }
 
     public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;

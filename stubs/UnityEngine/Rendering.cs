@@ -2,5 +2,5 @@
 namespace UnityEngine.Rendering;
 
 public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-[System.Flags] public enum CopyTextureSupport { None = 0, Basic = 1, DifferentTypes = 4 }
+public enum ShadowCastingMode { Off, On }
+[System.Flags] public enum CopyTextureSupport { Basic = 1, DifferentTypes = 4 }

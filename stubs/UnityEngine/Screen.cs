@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's screen-space UI layout and input: Screen (fixed 1920 x 1080), RectTransform, RectTransformUtility,
-// Canvas, Input (the host sets keys), Cursor and KeyCode. Written from the mod's callers; overlay canvases only.
+// Canvas, Input (the host sets keys) and KeyCode. Written from the mod's callers; overlay canvases only.
 using System.Collections.Generic;
 
 namespace UnityEngine;
@@ -10,7 +10,7 @@ public static class Screen
     public static int height => 1080;
 }
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+public enum RenderMode { ScreenSpaceOverlay }
 
 // A root overlay canvas covers the screen: its rect is the screen in canvas units, its position the screen's centre,
 // so every UI element's world position is its position in screen pixels.
@@ -19,9 +19,7 @@ public sealed class Canvas : Behaviour
 {
     public RenderMode renderMode;
     public Camera worldCamera;
-    public int sortingOrder;
-    float _scale = 1;
-    public float scaleFactor { get => _scale; set { _scale = value; transform.localScale = new Vector3(value, value, value); } }
+    public float scaleFactor => 1f;
     public bool isRootCanvas => rootCanvas == this;
     public Canvas rootCanvas
     {
@@ -108,30 +106,15 @@ public static class RectTransformUtility
 public static class Input
 {
     static readonly HashSet<KeyCode> Held = new(), Down = new(), Up = new();
-    public static Vector3 mousePosition { get; set; }
-    public static Vector2 mouseScrollDelta { get; set; }
     public static bool GetKey(KeyCode key) => Held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
     public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     public static void SetKey(KeyCode key, bool pressed) { if (pressed ? Held.Add(key) : Held.Remove(key)) (pressed ? Down : Up).Add(key); }
-    public static void EndFrame() { Down.Clear(); Up.Clear(); mouseScrollDelta = Vector2.zero; }
-}
-
-public enum CursorLockMode { None, Locked, Confined }
-
-public static class Cursor
-{
-    public static bool visible { get; set; } = true;
-    public static CursorLockMode lockState { get; set; }
+    public static void EndFrame() { Down.Clear(); Up.Clear(); }
 }
 
 public enum KeyCode
 {
-    None, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-    Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-    A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-    RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, Mouse0 = 323, Mouse1, Mouse2
+    None, Escape = 27, Space = 32, A = 97, D = 100, E, J = 106, S = 115, U = 117, W = 119, Y = 121,
+    RightShift = 303, LeftShift, LeftControl = 306, Mouse0 = 323, Mouse1
 }

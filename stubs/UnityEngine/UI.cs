@@ -59,7 +59,7 @@ public abstract class MaskableGraphic : Graphic { }
 
 public class Image : MaskableGraphic
 {
-    public enum Type { Simple, Sliced, Tiled, Filled }
+    public enum Type { Sliced = 1 }
     public Sprite sprite;
     public Type type;
     public bool preserveAspect;
@@ -76,7 +76,7 @@ public class RectMask2D : UIBehaviour { }
 
 public struct Navigation
 {
-    public enum Mode { None, Horizontal, Vertical, Automatic = 3, Explicit }
+    public enum Mode { None }
     public Mode mode;
 }
 
@@ -84,7 +84,7 @@ public class Selectable : UIBehaviour
 {
     public Graphic targetGraphic;
     public Navigation navigation;
-    public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+    public Image image => targetGraphic as Image;
 }
 
 public class Button : Selectable { }
@@ -115,7 +115,7 @@ public static class UIDump
         return $"{Path(g.transform)} {g.GetType().Name} at {r.xMin:0},{r.yMin:0} size {r.width:0}x{r.height:0} #{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2} {detail}".TrimEnd();
     }).ToList();
 
-    // The top-most raycast target under a screen point: later canvases by sortingOrder, then later in hierarchy order.
+    // The top-most raycast target under a screen point: the last one drawn.
     public static Graphic Raycast(Vector2 screenPoint) => Drawn(screenPoint).LastOrDefault();
 
     public static Rect ScreenRect(RectTransform t)
@@ -131,7 +131,7 @@ public static class UIDump
     static List<Graphic> Drawn(Vector2? point)
     {
         var list = new List<Graphic>();
-        foreach (var canvas in Object.FindObjectsOfType<Canvas>().Where(c => c.isActiveAndEnabled && c.isRootCanvas).OrderBy(c => c.sortingOrder))
+        foreach (var canvas in Object.FindObjectsOfType<Canvas>().Where(c => c.isActiveAndEnabled && c.isRootCanvas))
             Walk(canvas.transform, point, list);
         return list;
     }
