@@ -24,25 +24,21 @@ public class ZSyncAnimation : MonoBehaviour { }
 public class CharacterAnimEvent : MonoBehaviour { }
 public class VisEquipment : MonoBehaviour { }
 public class StatusEffect : Object { public int NameHash() => name.GetStableHashCode(); }
-public class Skills { public enum SkillType { None, Bows = 8, Unarmed = 11 } }
+public class Skills { public enum SkillType { Bows = 8 } }
 
 public class Character : MonoBehaviour
 {
     static readonly List<Character> s_characters = new();
-    public string m_name = "";
     public Transform m_eye;
     LODGroup m_lodGroup;
-    protected ZNetView m_nview;
 
     protected virtual void Awake()
     {
         s_characters.Add(this);
-        m_nview = GetComponent<ZNetView>();
         m_lodGroup = GetComponent<LODGroup>();
     }
     protected virtual void OnDestroy() => s_characters.Remove(this);
     public static List<Character> GetAllCharacters() => s_characters;
-    public virtual bool IsPlayer() => false;
     public bool IsDead() => false;
     public Vector3 GetEyePoint() => m_eye ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public Vector3 GetLookDir() => m_eye ? m_eye.forward : transform.forward;
@@ -52,9 +48,8 @@ public class Humanoid : Character
 {
     protected Inventory m_inventory;
     ItemDrop.ItemData m_rightItem;
-    public Attack m_currentAttack;
 
-    protected override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", null, 8, 4); }
+    protected override void Awake() { base.Awake(); m_inventory = new Inventory(); }
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem != null && m_inventory.ContainsItem(m_rightItem) ? m_rightItem : null;
 
@@ -66,13 +61,12 @@ public class Humanoid : Character
         return true;
     }
 
-    public bool StartAttack(Character target, bool secondaryAttack)
+    public bool StartAttack(bool secondaryAttack)
     {
         var weapon = GetCurrentWeapon();
         var attack = secondaryAttack ? weapon?.m_shared.m_secondaryAttack : weapon?.m_shared.m_attack;
         if (attack == null) return false;
-        m_currentAttack = attack.Clone();
-        return m_currentAttack.Start(this, null, null, null, null, weapon, null, 1f, 1f);
+        return attack.Clone().Start(this, null, null, null, null, weapon, null, 1f, 1f);
     }
 
     // Uses an item on the hovered object, as the game does for an item used from the inventory or hotbar.
@@ -97,7 +91,6 @@ public class Player : Humanoid
     bool m_attached;
     Transform m_attachPoint;
     Vector3 m_detachOffset;
-    string m_attachAnimation = "";
 
     protected override void Awake()
     {
@@ -107,7 +100,6 @@ public class Player : Humanoid
     }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); }
     public static List<Player> GetAllPlayers() => s_players;
-    public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
     public bool IsTeleporting() => false;
     public GameObject GetHoverObject() => m_hovering;
@@ -146,7 +138,6 @@ public class Player : Humanoid
         m_attached = true;
         m_attachPoint = attachPoint;
         m_detachOffset = detachOffset;
-        m_attachAnimation = attachAnimation;
         UpdateAttach();
     }
     public bool IsAttached() => m_attached;
@@ -192,8 +183,8 @@ public class Player : Humanoid
             if (ZoneSystem.instance) p.y = ZoneSystem.instance.GetGroundHeight(p);
             transform.position = p;
         }
-        if (attack) StartAttack(null, false);
-        else if (secondaryAttack) StartAttack(null, true);
+        if (attack) StartAttack(false);
+        else if (secondaryAttack) StartAttack(true);
     }
 
     // Host-facing: the nearest piece within reach becomes the hover object and the player turns to it.
@@ -224,7 +215,7 @@ public class Player : Humanoid
         foreach (var r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
         if (ZoneSystem.instance) position.y = ZoneSystem.instance.GetGroundHeight(position);
         var go = Object.Instantiate(prefab, position, rotation);
-        go.GetComponent<Piece>().m_placeEffect.Create(position, rotation, go.transform);
+        go.GetComponent<Piece>().m_placeEffect.Create(position, rotation);
         return go;
     }
 
@@ -241,7 +232,7 @@ public class Player : Humanoid
 public class HitData
 {
     [Serializable]
-    public struct DamageTypes { public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_poison; }
+    public struct DamageTypes { }
     public DamageTypes m_damage;
     public float m_pushForce, m_backstabBonus = 1f;
     public bool m_blockable, m_dodgeable, m_ranged;
@@ -255,7 +246,7 @@ public class HitData
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Projectile = 2 }
     public AttackType m_attackType;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
@@ -294,12 +285,8 @@ public class Projectile : MonoBehaviour
     public bool m_doOwnerRaytest, m_canHitWater = true, m_bounceOnWater, m_groundHitOnly, m_staticHitOnly;
     public GameObject m_spawnOnHit;
     public Vector3 m_spawnOffset;
-    public EffectList m_hitEffects = new(), m_hitWaterEffects = new();
     public Action<Collider, Vector3, bool> m_onHit;
-    Character m_owner;
     Vector3 m_vel;
-    HitData m_damage;
-    ItemDrop.ItemData m_weapon, m_ammo;
     bool m_didHit;
     ZNetView m_nview;
 
@@ -308,7 +295,7 @@ public class Projectile : MonoBehaviour
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_owner = owner; m_vel = velocity; m_damage = hitData; m_weapon = item; m_ammo = ammo;
+        m_vel = velocity;
         Launched?.Invoke(this, transform.position, velocity);
     }
     public Vector3 GetVelocity() => m_vel;
@@ -343,7 +330,6 @@ public class Projectile : MonoBehaviour
         if (m_didHit) return;
         m_didHit = true;
         transform.position = hitPoint;
-        (water ? m_hitWaterEffects : m_hitEffects)?.Create(hitPoint, Quaternion.identity);
         GameObject spawned = m_spawnOnHit ? Object.Instantiate(m_spawnOnHit, hitPoint + transform.TransformDirection(m_spawnOffset), Quaternion.identity) : null;
         m_onHit?.Invoke(collider, hitPoint, water);
         Hit?.Invoke(this, hitPoint, water, spawned);
@@ -361,7 +347,7 @@ public class Aoe : MonoBehaviour
     void Update() { if ((m_age += Time.deltaTime) >= Mathf.Max(m_ttl, m_ttlMax, m_activationDelay)) Object.Destroy(gameObject); }
 }
 
-public class CamShaker : MonoBehaviour { public float m_strength = 1f, m_range = 50f; }
+public class CamShaker : MonoBehaviour { public float m_strength = 1f; }
 
 [Serializable]
 public class EffectList
@@ -370,23 +356,13 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true, m_attach, m_scale;
-        public int m_variant = -1;
+        public bool m_enabled = true;
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public void Create(Vector3 basePos, Quaternion baseRot)
     {
-        var made = new List<GameObject>();
-        foreach (var e in m_effectPrefabs)
-        {
-            if (e == null || !e.m_enabled || !e.m_prefab || variant >= 0 && e.m_variant >= 0 && e.m_variant != variant) continue;
-            var go = Object.Instantiate(e.m_prefab, basePos, baseRot);
-            if (e.m_scale) go.transform.localScale *= scale;
-            if (e.m_attach && baseParent) go.transform.SetParent(baseParent, true);
-            made.Add(go);
-        }
-        return made.ToArray();
+        foreach (var e in m_effectPrefabs) if (e != null && e.m_enabled && e.m_prefab) Object.Instantiate(e.m_prefab, basePos, baseRot);
     }
 }
 
@@ -415,7 +391,6 @@ public class ZSFX : MonoBehaviour
         m_audioSource.Play();
     }
     public void Stop() { if (m_audioSource) m_audioSource.Stop(); }
-    public bool IsPlaying() => m_audioSource && m_audioSource.isPlaying;
     public void SetVolumeModifier(float v)
     {
         m_volumeModifier = v;
@@ -434,10 +409,8 @@ public static class ZInput
     };
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out var k) && Input.GetKey(k);
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out var k) && Input.GetKeyDown(k);
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out var k) && Input.GetKeyUp(k);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
     internal static string KeyName(string button) => s_buttons.TryGetValue(button, out var k) ? k.ToString() : null;
     public static float GetJoyLeftStickX(bool smooth = true) => 0f;
     public static float GetJoyLeftStickY(bool smooth = true) => 0f;

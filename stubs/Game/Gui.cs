@@ -36,13 +36,11 @@ public class Hud : MonoBehaviour
 public class GuiBar : MonoBehaviour
 {
     public RectTransform m_bar;
-    public float m_value = 1f, m_width = 100f;
+    public float m_width = 100f;
     public void SetValue(float value)
     {
-        m_value = Mathf.Clamp01(value);
-        if (m_bar) m_bar.sizeDelta = new Vector2(m_width * m_value, m_bar.sizeDelta.y);
+        if (m_bar) m_bar.sizeDelta = new Vector2(m_width * Mathf.Clamp01(value), m_bar.sizeDelta.y);
     }
-    public float GetValue() => m_value;
 }
 
 public class MessageHud : MonoBehaviour
@@ -65,7 +63,7 @@ public class MessageHud : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon3 = 3, Ping = 12 }
     public class PinData
     {
         public string m_name = "";
@@ -73,7 +71,7 @@ public class Minimap : MonoBehaviour
         public Vector3 m_pos;
         public Sprite m_icon;
         public long m_ownerID;
-        public bool m_checked, m_doubleSize, m_animate, m_shouldDelete, m_save = true;
+        public bool m_checked, m_doubleSize, m_animate, m_shouldDelete;
     }
 
     public static Minimap instance;
@@ -82,7 +80,7 @@ public class Minimap : MonoBehaviour
     public int m_textureSize = 256;
     public float m_pixelSize = 64f;
     List<PinData> m_pins = new();
-    bool[] m_visibleIconTypes = new bool[Enum.GetValues(typeof(PinType)).Length];
+    bool[] m_visibleIconTypes = new bool[(int)PinType.Ping + 1];
     float m_sharedMapDataFade = 1f;
 
     void Awake()
@@ -104,7 +102,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_checked = isChecked, m_ownerID = ownerID };
         var tex = new Texture2D(32, 32) { name = "mapicon_" + type };
         pin.m_icon = Sprite.Create(tex, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f));
         m_pins.Add(pin);
@@ -142,11 +140,9 @@ public static class TextInput { public static bool IsVisible() => false; }
 // Holds the main camera: each LateUpdate places it behind the local player's eye, looking along the player's look.
 public class GameCamera : MonoBehaviour
 {
-    public static GameCamera instance;
-    public float m_minDistance = 1f, m_maxDistance = 6f;
+    public float m_minDistance = 1f;
     float m_distance = 4f;
 
-    void Awake() => instance = this;
     void LateUpdate() => UpdateCamera(Time.deltaTime);
 
     [MethodImpl(MethodImplOptions.NoInlining)]

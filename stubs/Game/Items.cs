@@ -30,7 +30,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Ammo = 9, Tool = 19 }
+        public enum ItemType { Material = 1, OneHandedWeapon = 3, Bow, Ammo = 9, Tool = 19 }
         public int m_stack = 1, m_quality = 1, m_variant, m_worldLevel;
         public bool m_equipped;
         public SharedData m_shared = new();
@@ -43,10 +43,10 @@ public class ItemDrop : MonoBehaviour
         [Serializable]
         public class SharedData
         {
-            public string m_name = "", m_description = "", m_ammoType = "";
+            public string m_name = "", m_ammoType = "";
             public ItemType m_itemType;
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 1, m_maxQuality = 1, m_toolTier;
+            public int m_maxStackSize = 1, m_toolTier;
             public Attack m_attack = new(), m_secondaryAttack = new();
             public PieceTable m_buildPieces;
             public HitData.DamageTypes m_damages;
@@ -61,9 +61,7 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     readonly List<ItemDrop.ItemData> m_inventory = new();
-    public string m_name;
 
-    public Inventory(string name, Sprite bkg, int w, int h) => m_name = name;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int CountItems(string name)
@@ -72,7 +70,6 @@ public class Inventory
         foreach (var i in m_inventory) if (i.m_shared.m_name == name) n += i.m_stack;
         return n;
     }
-    public bool HaveItem(string name) => CountItems(name) > 0;
 
     // Tops up stacks of the same item first; the rest becomes a stack of its own.
     public bool AddItem(ItemDrop.ItemData item)
@@ -128,7 +125,6 @@ public class Inventory
 public class Container : MonoBehaviour, Hoverable
 {
     public string m_name = "Container";
-    public int m_width = 6, m_height = 2;
     public bool m_checkGuardStone = true;
     ZNetView m_nview;
     Inventory m_inventory;
@@ -137,7 +133,7 @@ public class Container : MonoBehaviour, Hoverable
     void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        m_inventory = new Inventory();
     }
     public Inventory GetInventory() => m_inventory;
     public string GetHoverText() => m_name;
@@ -152,7 +148,7 @@ public class Container : MonoBehaviour, Hoverable
 public class Piece : MonoBehaviour
 {
     internal static readonly List<Piece> s_allPieces = new();
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Max, All = 100 }
+    public enum PieceCategory { Misc }
 
     [Serializable]
     public class Requirement
@@ -201,9 +197,9 @@ public class WearNTear : MonoBehaviour
     public EffectList m_destroyedEffect = new();
 
     // Dismantled with the hammer: the cost comes back, then the piece is destroyed.
-    public void Remove(bool blockDrop = false)
+    public void Remove()
     {
-        if (!blockDrop && GetComponent<Piece>() is Piece piece) piece.DropResources();
+        if (GetComponent<Piece>() is Piece piece) piece.DropResources();
         Destroy();
     }
 
@@ -228,5 +224,4 @@ public class ObjectDB : MonoBehaviour
 
     void Awake() => instance = this;
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i && i.name.GetStableHashCode() == hash);
 }

@@ -23,7 +23,7 @@ public static class GameContent
         if (!ObjectDB.instance) new GameObject("_ObjectDB").AddComponent<ObjectDB>();
         foreach (var (key, text) in new[] { ("msg_missingrequirement", "Missing requirement"),
             ("msg_cantremovenow", "Can't remove now"), ("msg_cantuseon", "Can't use"), ("msg_outof", "Out of"),
-            ("ammo_arrows", "arrows"), ("enemy_boar", "Boar") })
+            ("ammo_arrows", "arrows") })
             Localization.AddGameWord(key, text);
 
         var mixer = new AudioMixerGroup { name = "SFX" };
@@ -82,7 +82,7 @@ public static class GameContent
         player.GetComponent<Player>().m_eye.localPosition = Vector3.up * 1.6f;
         Make("Hips", false, player.transform).transform.localPosition = Vector3.up;
         var boar = Make("Boar", true);
-        boar.AddComponent<Character>().m_name = "$enemy_boar";
+        boar.AddComponent<Character>();
         boar.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.5f, new Renderer[0]), new LOD(0.05f, new Renderer[0]) });
     }
 

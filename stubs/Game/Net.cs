@@ -21,16 +21,12 @@ public static class StringExtensionMethods
 
 public struct ZDOID : System.IEquatable<ZDOID>
 {
-    public static readonly ZDOID None = default;
     public readonly long UserID;
     public readonly uint ID;
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID * 397;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
 }
 
@@ -68,18 +64,12 @@ public class ZDO
     public void Set(string name, bool value) => Put(name, value);
     public void Set(string name, string value) => Put(name, value);
     public void Set(string name, Vector3 value) => Put(name, value);
-    public void Set(string name, Quaternion value) => Put(name, value);
-    public void Set(string name, ZDOID value) => Put(name, value);
-    public void Set(string name, byte[] value) => Put(name, value);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => Get(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name, defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name, defaultValue);
-    public ZDOID GetZDOID(string name) => Get(name, ZDOID.None);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name, defaultValue);
 }
 
 // A connected client as the server sees it. Host: ZNet.instance.AddPeer(uid, refPos), then fill
@@ -105,8 +95,6 @@ public class ZNet : MonoBehaviour
     void OnDestroy() { if (instance == this) { instance = null; ZDOMan.instance = null; } }
     void Update() => ZDOMan.instance?.Update();
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
-    public long GetUID() => ZDOMan.GetSessionID();
     // Network time: seconds, starting well above zero so an expiry of 0 is always in the past.
     public double GetTimeSeconds() => 1000d + Time.time;
     public Vector3 GetReferencePosition() => Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero;
@@ -309,7 +297,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var view) && view ? view.gameObject : null;
-    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
     public bool IsAreaReady(Vector3 point) => ZoneSystem.instance && ZoneSystem.instance.IsZoneLoaded(point);
 
     public void Destroy(GameObject go)

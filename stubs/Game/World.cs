@@ -1,5 +1,5 @@
 // Stand-in for the game's world (ZoneSystem, SpawnSystem, Heightmap, WorldGenerator, water, Utils): 64 m zones over
-// plain ground, land around the spawn and sea to the west (x < -120); written from the mod's callers.
+// plain ground, land around the spawn and sea to the west (x < -116); written from the mod's callers.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -66,8 +66,7 @@ public class ZoneSystem : MonoBehaviour
 
     public static Vector2s GetZone(Vector3 point) => new(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
     public static Vector3 GetZonePos(Vector2s id) => new(id.x * 64f, 0f, id.y * 64f);
-    public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
-    public bool IsZoneLoaded(Vector2s zoneID) => m_zones.ContainsKey(zoneID);
+    public bool IsZoneLoaded(Vector3 point) => m_zones.ContainsKey(GetZone(point));
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p);
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
     public bool GetSolidHeight(Vector3 p, out float height) => GetGroundHeight(p, out height);
@@ -137,7 +136,7 @@ public class TerrainComp : MonoBehaviour { }
 // Host/tests: UpdateSpawning(), m_nearPlayers, m_spawnPoint (null when none was found), m_spawnTarget.
 public class SpawnSystem : MonoBehaviour
 {
-    public class SpawnData { public string m_name = "Creature"; public float m_spawnRadiusMin, m_spawnRadiusMax; }
+    public class SpawnData { public float m_spawnRadiusMin, m_spawnRadiusMax; }
 
     public List<SpawnData> m_spawnList = new() { new SpawnData() };
     public readonly List<Player> m_nearPlayers = new();
@@ -205,13 +204,13 @@ public class SpawnSystem : MonoBehaviour
     }
 }
 
-public enum LiquidType { Water, Tar }
+public enum LiquidType { Water }
 
 public class Floating : MonoBehaviour
 {
     // The sea's surface where the ground lies under sea level; -10000 elsewhere.
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.Water) =>
-        type == LiquidType.Water && ZoneSystem.instance && WorldGenerator.instance.GetHeight(p) < ZoneSystem.instance.m_waterLevel
+        ZoneSystem.instance && WorldGenerator.instance.GetHeight(p) < ZoneSystem.instance.m_waterLevel
             ? ZoneSystem.instance.m_waterLevel : -10000f;
 }
 
