@@ -180,20 +180,24 @@ public class GameObject : Object
         _activeSelf = value;
         if (was == activeInHierarchy) return;
         if (value) Activate();
-        else foreach (var b in AllBehaviours(this)) if (b.Ran(LifeStage.Awake) && b._enabled) b.Send("OnDisable");
+        else Deactivate();
     }
 
-    // Wakes and enables every component of an object that has just become active in the scene.
+    // Wakes (or enables again) every component of an object that has just become active in the scene.
     internal void Activate()
     {
         if (!isInScene || !activeInHierarchy) return;
-        foreach (var c in AllComponents(this)) c.Wake();
+        foreach (var c in AllComponents(this))
+            if (!c.Ran(LifeStage.Awake)) c.Wake();
+            else if (c is Behaviour { _enabled: true }) c.Send("OnEnable");
+    }
+    internal void Deactivate()
+    {
+        foreach (var c in AllComponents(this)) if (c is Behaviour { _enabled: true } b && b.Ran(LifeStage.Awake)) b.Send("OnDisable");
     }
 
     static IEnumerable<Component> AllComponents(GameObject go) =>
         go._components.ToArray().Concat(go.transform._children.ToArray().Where(t => t.gameObject._activeSelf).SelectMany(t => AllComponents(t.gameObject)));
-    static IEnumerable<Behaviour> AllBehaviours(GameObject go) =>
-        go._components.OfType<Behaviour>().Concat(go.transform._children.ToArray().SelectMany(t => AllBehaviours(t.gameObject)));
 
     internal void ReplaceTransform(Transform t)
     {
@@ -360,8 +364,7 @@ public class Transform : Component
             _localScale = Divide(scale, ps);
         }
         if (!wasActive && gameObject.activeInHierarchy) gameObject.Activate();
-        else if (wasActive && !gameObject.activeInHierarchy)
-            foreach (var b in gameObject.GetComponentsInChildren<Behaviour>(true)) if (b.Ran(LifeStage.Awake) && b._enabled) b.Send("OnDisable");
+        else if (wasActive && !gameObject.activeInHierarchy) gameObject.Deactivate();
     }
 
     public Transform Find(string path)
