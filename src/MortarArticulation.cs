@@ -187,6 +187,7 @@ public sealed class MortarArticulation : MonoBehaviour
         if (instant || Time.time >= _publishAt)
         {
             _view.GetZDO().Set(AnglesKey, angles);
+            _publishedAngles = angles;
             _publishAt = Time.time + 0.1f;
         }
     }

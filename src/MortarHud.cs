@@ -458,7 +458,8 @@ namespace MortarMod {
                 MeshRenderer renderer = water.GetComponent<MeshRenderer>();
                 if (!renderer) continue;
                 renderer.GetPropertyBlock(_properties);
-                _waterDistances[renderer] = _properties.GetFloat(VisibleDistance);
+                // Without a value in the block, the material's value is the one in use.
+                _waterDistances[renderer] = _properties.HasFloat(VisibleDistance) ? _properties.GetFloat(VisibleDistance) : renderer.sharedMaterial.GetFloat(VisibleDistance);
                 // Water is kept visible out to two zones for this render only.
                 _properties.SetFloat(VisibleDistance, 2f * ZoneSystem.instance.m_zoneSize);
                 renderer.SetPropertyBlock(_properties);

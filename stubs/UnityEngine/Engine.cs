@@ -94,6 +94,7 @@ public class MaterialPropertyBlock
     internal Dictionary<int, object> p = new();
     internal T Get<T>(int id) => p.TryGetValue(id, out var v) && v is T t ? t : default;
     public float GetFloat(int id) => Get<float>(id);
+    public bool HasFloat(int id) => p.TryGetValue(id, out var v) && v is float;
     public void SetFloat(int id, float value) => p[id] = value;
 }
 
@@ -110,6 +111,7 @@ public class Material : Object
     }
     static int Id(string name) => Shader.PropertyToID(name);
     public float GetFloat(string name) => _p.Get<float>(Id(name));
+    public float GetFloat(int id) => _p.Get<float>(id);
     public void SetFloat(string name, float value) => _p.p[Id(name)] = value;
     public void SetVector(string name, Vector4 value) => _p.p[Id(name)] = value;
     public Texture GetTexture(string name) => _p.Get<Texture>(Id(name));

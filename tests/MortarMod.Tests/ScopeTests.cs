@@ -97,6 +97,11 @@ public class ScopeTests
     {
         var boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(110f, 32f, 250f), Quaternion.identity);
         var lod = boar.GetComponent<LODGroup>();
+        // Water whose visible distance is in its material only, not in a property block.
+        var water = new GameObject("Water", typeof(MeshRenderer), typeof(Water)).GetComponent<MeshRenderer>();
+        water.sharedMaterial = new Material(Shader.Find("Water"));
+        water.sharedMaterial.SetFloat("_VisibleMaxDistance", 300f);
+        var block = new MaterialPropertyBlock();
         var mortar = Aim(80f, 250f);
         Run(0.3f);
         Assert.Equal(0.001f, lod.GetLODs()[^1].screenRelativeTransitionHeight);
@@ -106,8 +111,12 @@ public class ScopeTests
         var camera = Camera.main.gameObject;
         camera.SendMessage("OnPreCull");
         Assert.Equal((Vector4)target, Shader.GetGlobalVector("_NetRefPos"));
+        water.GetPropertyBlock(block);
+        Assert.Equal(2f * ZoneSystem.instance.m_zoneSize, block.GetFloat(Shader.PropertyToID("_VisibleMaxDistance")));
         camera.SendMessage("OnPostRender");
         Assert.Equal(before, Shader.GetGlobalVector("_NetRefPos"));
+        water.GetPropertyBlock(block);
+        Assert.Equal(300f, block.GetFloat(Shader.PropertyToID("_VisibleMaxDistance")));
         Assert.InRange(Flat(Object.FindObjectOfType<DepthCamera>().transform.position, target), 0f, 1f);
 
         Press(KeyCode.E);
@@ -116,6 +125,7 @@ public class ScopeTests
         Assert.Equal(before, Shader.GetGlobalVector("_NetRefPos"));
         Assert.Equal(0.05f, lod.GetLODs()[^1].screenRelativeTransitionHeight);
         Object.Destroy(boar);
+        Object.Destroy(water.gameObject);
         Remove(mortar);
     }
 }
