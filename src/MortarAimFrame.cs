@@ -1,9 +1,4 @@
-using BepInEx;
-using BepInEx.Bootstrap;
-using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace MortarMod;
 

@@ -1,17 +1,7 @@
-using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Color = UnityEngine.Color;
-using Object = UnityEngine.Object;
-using Quaternion = UnityEngine.Quaternion;
-using Random = System.Random;
-using Rect = UnityEngine.Rect;
-using RenderMode = UnityEngine.RenderMode;
-using Vector2 = UnityEngine.Vector2;
-using Vector3 = UnityEngine.Vector3;
-using Vector4 = UnityEngine.Vector4;
 
 namespace MortarMod {
     /// <summary>One mortar HUD, matching the vanilla fireplace fuel gauge and ammo queue.</summary>

@@ -1,8 +1,4 @@
-using System;
 using System.Collections.Generic;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace MortarMod

@@ -1,14 +1,12 @@
 using HarmonyLib;
 using System;
 using System.Reflection;
-using System.Reflection.Emit;
 using BepInEx;
 using UnityEngine;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using UnityEngine.SceneManagement;
 
 namespace MortarMod
 {
