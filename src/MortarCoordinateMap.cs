@@ -1,3 +1,4 @@
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -12,13 +13,13 @@ public sealed class MortarCoordinateMap : MonoBehaviour
     private Material _material;
     private MortarCoordinateGridGraphic _grid;
     private MortarCoordinatePins _pins;
-    private global::TMPro.TMP_Text _legend;
-    private global::TMPro.TMP_Text _title;
-    private global::TMPro.TMP_Text _help;
+    private TMP_Text _legend;
+    private TMP_Text _title;
+    private TMP_Text _help;
     private Toggle _precision;
     private Toggle _deferred;
-    private global::TMPro.TMP_Text[] _columns;
-    private global::TMPro.TMP_Text[] _rows;
+    private TMP_Text[] _columns;
+    private TMP_Text[] _rows;
 
     internal MortarLogic Mortar { get; private set; }
     internal int Cells { get; private set; } = 100;
@@ -91,14 +92,14 @@ public sealed class MortarCoordinateMap : MonoBehaviour
         _title = Text("Title", _root, MortarText.Get("map_title"), 19f);
         _legend = Text("Legend", _root, "", 15f);
         _help = Text("Help", _root, MortarText.Get("map_help"), 15f);
-        _help.alignment = global::TMPro.TextAlignmentOptions.Center;
+        _help.alignment = TextAlignmentOptions.Center;
         _precision = Checkbox("HighPrecision", MortarText.Get("precision"));
         _deferred = Checkbox("DeferredFire", MortarText.Get("deferred"));
 
         // 150 label slots are created once; Refresh hides those at or beyond Cells, so Cells above
         // 150 would leave later columns and rows without labels.
-        _columns = new global::TMPro.TMP_Text[150];
-        _rows = new global::TMPro.TMP_Text[150];
+        _columns = new TMP_Text[150];
+        _rows = new TMP_Text[150];
         for (var i = 0; i < 150; i++)
         {
             _columns[i] = Text($"Column{i}", _frame, MortarCoordinateGrid.Column(i), 10f);
@@ -143,8 +144,8 @@ public sealed class MortarCoordinateMap : MonoBehaviour
         _legend.text = MortarText.Get("map_legend", cell, WorldSpan, MortarText.Get(HighPrecision ? "spread_precise" : "spread_normal"));
         _title.text = MortarText.Get("map_title");
         _help.text = MortarText.Get("map_help");
-        _precision.GetComponentInChildren<global::TMPro.TMP_Text>().text = MortarText.Get("precision");
-        _deferred.GetComponentInChildren<global::TMPro.TMP_Text>().text = MortarText.Get("deferred");
+        _precision.GetComponentInChildren<TMP_Text>().text = MortarText.Get("precision");
+        _deferred.GetComponentInChildren<TMP_Text>().text = MortarText.Get("deferred");
 
         var source = Minimap.instance.m_mapImageSmall;
         if (!source || !source.material) return;
@@ -330,7 +331,7 @@ public sealed class MortarCoordinateMap : MonoBehaviour
         check.color = frame.color; check.raycastTarget = false;
         toggle.targetGraphic = frame; toggle.graphic = check; toggle.isOn = false;
         var label = Text("Label", root, caption, 16f);
-        label.alignment = global::TMPro.TextAlignmentOptions.Left;
+        label.alignment = TextAlignmentOptions.Left;
         label.enableAutoSizing = true;
         label.fontSizeMin = 12;
         label.fontSizeMax = 16;
@@ -348,12 +349,12 @@ public sealed class MortarCoordinateMap : MonoBehaviour
         return rect;
     }
 
-    private static global::TMPro.TMP_Text Text(string name, Transform parent, string value, float size)
+    private static TMP_Text Text(string name, Transform parent, string value, float size)
     {
-        var text = Rect(name, parent).gameObject.AddComponent<global::TMPro.TextMeshProUGUI>();
+        var text = Rect(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
         text.font = Hud.instance.m_hoverName.font;
         text.fontSharedMaterial = Hud.instance.m_hoverName.fontSharedMaterial;
-        text.fontSize = size; text.text = value; text.alignment = global::TMPro.TextAlignmentOptions.Center;
+        text.fontSize = size; text.text = value; text.alignment = TextAlignmentOptions.Center;
         text.color = new Color(.85f, .87f, .67f, 1f); text.raycastTarget = false;
         return text;
     }

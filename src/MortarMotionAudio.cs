@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -82,7 +83,7 @@ internal static class MortarAudioAssets
         EffectList.EffectData[] originals = original != null ? original.m_effectPrefabs : null;
         if (originals == null)
             originals = new EffectList.EffectData[0];
-        System.Collections.Generic.List<EffectList.EffectData> list = new System.Collections.Generic.List<EffectList.EffectData>(originals);
+        List<EffectList.EffectData> list = new List<EffectList.EffectData>(originals);
         foreach (GameObject s in sounds)
             if (s)
                 list.Add(new EffectList.EffectData { m_prefab = s, m_enabled = true });

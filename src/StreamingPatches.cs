@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -10,7 +11,7 @@ public static class MortarSpawnPointPatch
     public static bool Prefix(
         SpawnSystem __instance,
         SpawnSystem.SpawnData spawn,
-        System.Collections.Generic.List<Player> allPlayers,
+        List<Player> allPlayers,
         ref Vector3 spawnCenter,
         ref Player targetPlayer,
         ref bool __result)
@@ -142,8 +143,8 @@ internal static class MortarFocusSelection
         ZDOMan manager,
         Vector2s sector,
         SimulationDistance distance,
-        System.Collections.Generic.List<ZDO> near,
-        System.Collections.Generic.List<ZDO> distant)
+        List<ZDO> near,
+        List<ZDO> distant)
     {
         MortarSelectionScope body = Scope;
         // Non-ownership selections need a far simulation distance to be in effect; ownership
@@ -160,9 +161,9 @@ internal static class MortarFocusSelection
         try
         {
             // Seeded with the existing near list so objects already present are never added twice.
-            var seen = new System.Collections.Generic.HashSet<ZDO>(near);
-            var zones = new System.Collections.Generic.HashSet<Vector2s>();
-            var found = new System.Collections.Generic.List<ZDO>();
+            var seen = new HashSet<ZDO>(near);
+            var zones = new HashSet<Vector2s>();
+            var found = new List<ZDO>();
             foreach (Vector3 focus in body.Focuses)
             {
                 // Several focuses inside one zone trigger only one sector query.
@@ -264,8 +265,8 @@ public static class MortarSectorObjectsPatch
 {
     public static void Postfix(ZDOMan __instance, Vector2s sector,
         SimulationDistance simulationDistance,
-        System.Collections.Generic.List<ZDO> sectorObjects,
-        System.Collections.Generic.List<ZDO> distantSectorObjects)
+        List<ZDO> sectorObjects,
+        List<ZDO> distantSectorObjects)
     {
         MortarFocusSelection.Append(__instance, sector, simulationDistance,
             sectorObjects, distantSectorObjects);
@@ -362,14 +363,14 @@ public static class MortarGhostZonesPatch
 // all other objects are still created in their original order.
 internal static class MortarTerrainReadiness
 {
-    internal static System.Collections.Generic.List<ZDO> ReadyForCreation(
+    internal static List<ZDO> ReadyForCreation(
         ZNetScene scene,
-        System.Collections.Generic.List<ZDO> objects)
+        List<ZDO> objects)
     {
         if (objects == null)
             return null;
 
-        System.Collections.Generic.List<ZDO> deferred = null;
+        List<ZDO> deferred = null;
         for (int index = 0; index < objects.Count; index++)
         {
             ZDO zdo = objects[index];
@@ -403,7 +404,7 @@ public static class MortarTerrainNearCreationPatch
 {
     public static void Prefix(
         ZNetScene __instance,
-        ref System.Collections.Generic.List<ZDO> currentNearObjects)
+        ref List<ZDO> currentNearObjects)
     {
         currentNearObjects = MortarTerrainReadiness.ReadyForCreation(
             __instance, currentNearObjects);
@@ -415,7 +416,7 @@ public static class MortarTerrainDistantCreationPatch
 {
     public static void Prefix(
         ZNetScene __instance,
-        ref System.Collections.Generic.List<ZDO> objects)
+        ref List<ZDO> objects)
     {
         objects = MortarTerrainReadiness.ReadyForCreation(
             __instance, objects);
