@@ -440,7 +440,7 @@ namespace MortarMod {
             _reference = Shader.GetGlobalVector(NetRefPos);
             _overridden = true;
             // Shaders that depend on this reference point now measure from the aim target.
-            Shader.SetGlobalVector(NetRefPos, (Vector4)mortar.GetTargetPosition());
+            Shader.SetGlobalVector(NetRefPos, mortar.GetTargetPosition());
             // Vanilla water's shader culls the water plane beyond this distance. Widen it for
             // this render only; Restore puts the original values back.
             foreach (Water water in Water.Instances) {

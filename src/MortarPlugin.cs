@@ -87,7 +87,7 @@ namespace MortarMod
                 mortar.layer = LayerMask.NameToLayer("piece");
 
                 ZNetView netView = mortar.GetComponent<ZNetView>();
-                if (!(bool)netView)
+                if (!netView)
                 {
                     netView = mortar.AddComponent<ZNetView>();
                     // A newly added ZNetView is made persistent so the mortar survives saving and
@@ -100,7 +100,7 @@ namespace MortarMod
 
                 // Piece обязателен для кнопки Destruction и ручного сноса
                 Piece piece = mortar.GetComponent<Piece>();
-                if (!(bool)piece)
+                if (!piece)
                 {
                     piece = mortar.AddComponent<Piece>();
                 }
@@ -117,7 +117,7 @@ namespace MortarMod
 
                 // An existing WearNTear from the asset keeps its own health; only a newly added
                 // one gets 400.
-                if (!(bool)mortar.GetComponent<WearNTear>())
+                if (!mortar.GetComponent<WearNTear>())
                 {
                     WearNTear wnt = mortar.AddComponent<WearNTear>();
                     wnt.m_health = 400f;
@@ -128,7 +128,7 @@ namespace MortarMod
                 MortarShotAudio.Prepare();
 
                 // MortarLogic работает на каждом узле, где объект создан, без зависимости от локальной роли.
-                if (!(bool)mortar.GetComponent<MortarLogic>())
+                if (!mortar.GetComponent<MortarLogic>())
                 {
                     mortar.AddComponent<MortarLogic>();
                 }
@@ -147,7 +147,7 @@ namespace MortarMod
 
                 // Копия игрового огня, частицы которой симулируются в локальном пространстве.
                 GameObject muzzleSource = PrefabManager.Instance.GetPrefab("vfx_FireAddFuel");
-                if ((bool)muzzleSource)
+                if (muzzleSource)
                 {
                     // The clone is changed, leaving the game's own fire effect unaltered.
                     MuzzleFire = PrefabManager.Instance.CreateClonedPrefab("Mortar_FireAddFuel", muzzleSource);
@@ -167,7 +167,7 @@ namespace MortarMod
 
                 // Мгновенный взрыв динамитной бомбы без фитиля и паузы
                 GameObject impactSource = PrefabManager.Instance.GetPrefab("bombdynamite_explosion");
-                if ((bool)impactSource)
+                if (impactSource)
                 {
                     // The clone is changed, so the ordinary dynamite explosion keeps its delay and
                     // lifetime.

@@ -35,7 +35,7 @@ namespace MortarMod
         /// </summary>
         public string Encode()
         {
-            return String.Join("|", new[] {
+            return string.Join("|", new[] {
                 Prefab,
                 Quality.ToString(CultureInfo.InvariantCulture),
                 Variant.ToString(CultureInfo.InvariantCulture),
@@ -86,26 +86,26 @@ namespace MortarMod
         /// </summary>
         public string Encode()
         {
-            return String.Join("\n", _rounds.ConvertAll(round => round.Encode()));
+            return string.Join("\n", _rounds.ConvertAll(round => round.Encode()));
         }
 
         public static AmmoQueue Decode(string value)
         {
             AmmoQueue queue = new AmmoQueue();
             // Null or empty input gives an empty queue, matching what an empty queue encodes to.
-            if (String.IsNullOrEmpty(value))
+            if (string.IsNullOrEmpty(value))
             {
                 return queue;
             }
             // A stray blank line fails the four-part check and throws, so partial data is never
             // accepted.
-            foreach (String encoded in value.Split('\n'))
+            foreach (string encoded in value.Split('\n'))
             {
-                String[] parts = encoded.Split('|');
+                string[] parts = encoded.Split('|');
                 if (parts.Length != 4 ||
-                    !Int32.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out Int32 quality) ||
-                    !Int32.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out Int32 variant) ||
-                    !Int32.TryParse(parts[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out Int32 worldLevel))
+                    !int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int quality) ||
+                    !int.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int variant) ||
+                    !int.TryParse(parts[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out int worldLevel))
                 {
                     throw new FormatException("Invalid mortar ammo queue");
                 }

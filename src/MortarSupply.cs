@@ -142,7 +142,7 @@ public static class MortarSupplyBarrelPatch
     {
         ZNetView view = __instance.GetComponent<ZNetView>();
         // Only barrel chests get the supply component, which is added once.
-        if (view && view.IsValid() && view.GetZDO().GetPrefab() == StringExtensionMethods.GetStableHashCode("piece_chest_barrel") &&
+        if (view && view.IsValid() && view.GetZDO().GetPrefab() == "piece_chest_barrel".GetStableHashCode() &&
             !__instance.GetComponent<MortarSupplyBarrel>())
             __instance.gameObject.AddComponent<MortarSupplyBarrel>();
     }
