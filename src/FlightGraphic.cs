@@ -68,7 +68,7 @@ public sealed class MortarRangeGraphic : MaskableGraphic
     internal void SetView(Vector3 mortar, Vector3 target, float scale)
     {
         Vector2 point = new Vector2(mortar.x - target.x, mortar.z - target.z) * scale;
-        float radius = 200f * scale;
+        float radius = MortarLogic.MaxRange * scale;
         if (_center == point && _radius == radius) return;
         _center = point; _radius = radius; SetVerticesDirty();
     }

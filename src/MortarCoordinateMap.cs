@@ -22,14 +22,14 @@ public sealed class MortarCoordinateMap : MonoBehaviour
     private TMP_Text[] _rows;
 
     internal MortarLogic Mortar { get; private set; }
-    internal int Cells { get; private set; } = 100;
+    internal int Cells { get; private set; } = MortarCoordinateGrid.Cells;
     internal float Zoom = 1f;
     internal Vector2 Pan;
     internal Vector3 Origin { get; private set; }
     private float _size;
     private int _hoverColumn = -1;
     private int _hoverRow = -1;
-    private float WorldSpan => Cells * 10f;
+    private float WorldSpan => Cells * MortarCoordinateGrid.CellSize;
 
     internal bool IsOpen => _root && _root.gameObject.activeSelf;
     internal bool HighPrecision => _precision && _precision.isOn;
@@ -98,9 +98,9 @@ public sealed class MortarCoordinateMap : MonoBehaviour
 
         // 150 label slots are created once; Refresh hides those at or beyond Cells, so Cells above
         // 150 would leave later columns and rows without labels.
-        _columns = new TMP_Text[150];
-        _rows = new TMP_Text[150];
-        for (var i = 0; i < 150; i++)
+        _columns = new TMP_Text[MortarCoordinateGrid.ExtendedCells];
+        _rows = new TMP_Text[MortarCoordinateGrid.ExtendedCells];
+        for (var i = 0; i < MortarCoordinateGrid.ExtendedCells; i++)
         {
             _columns[i] = Text($"Column{i}", _frame, MortarCoordinateGrid.Column(i), 10f);
             _columns[i].rectTransform.sizeDelta = new Vector2(36f, 20f);
@@ -177,8 +177,8 @@ public sealed class MortarCoordinateMap : MonoBehaviour
         var pixels = _size / visibleWorld;
         // Labels are drawn for every cell once a 10-unit cell spans at least 24 pixels, otherwise
         // only every tenth; e.g. a 600 px frame over 1000 units gives 6 px per cell, so stride 10.
-        var stride = pixels * 10f >= 24f ? 1 : 10;
-        for (var i = 0; i < 150; i++)
+        var stride = pixels * MortarCoordinateGrid.CellSize >= 24f ? 1 : 10;
+        for (var i = 0; i < MortarCoordinateGrid.ExtendedCells; i++)
         {
             if (i >= Cells)
             {
@@ -276,10 +276,10 @@ public sealed class MortarCoordinateMap : MonoBehaviour
         // blocks.
         for (var i = 0; i <= Cells; i++)
         {
-            var x = (-WorldSpan * .5f + i * 10f - Pan.x) * pixels;
+            var x = (-WorldSpan * .5f + i * MortarCoordinateGrid.CellSize - Pan.x) * pixels;
             // Rows are counted from the top edge downward, so y decreases with i while x
             // increases.
-            var y = (WorldSpan * .5f - i * 10f - Pan.y) * pixels;
+            var y = (WorldSpan * .5f - i * MortarCoordinateGrid.CellSize - Pan.y) * pixels;
             var width = i % 10 == 0 ? 1.5f : .65f;
             var color = i % 10 == 0 ? heavy : light;
             Quad(vh, rect, x - width * .5f, rect.yMin, x + width * .5f, rect.yMax, color);

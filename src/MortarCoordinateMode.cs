@@ -25,7 +25,7 @@ namespace MortarMod
         /// Only the first job with live coordinate data is used. With no job, this returns
         /// Vector3.zero.
         /// </summary>
-        internal static Vector3 MissionTarget { get { if (Instance) foreach (var job in Instance._jobs) if (job.Mortar && job.Mortar.CoordinateData != null) return job.Mortar.CoordinateData.GetVec3("mortar_coordinate_target", Vector3.zero); return Vector3.zero; } }
+        internal static Vector3 MissionTarget { get { if (Instance) foreach (var job in Instance._jobs) if (job.Mortar && job.Mortar.CoordinateData != null) return job.Mortar.CoordinateData.GetVec3(MortarLogic.CoordinateTargetKey, Vector3.zero); return Vector3.zero; } }
         internal static string MissionIdentity
         {
             get
@@ -43,7 +43,7 @@ namespace MortarMod
                 return string.Join(";", identities);
             }
         }
-        internal static Vector3[] LocalFocuses { get { var result = new List<Vector3>(); if (Instance) foreach (var job in Instance._jobs) if (job.Mortar && job.Mortar.CoordinateData != null) result.AddRange(MortarCoordinateGrid.Focuses(job.Mortar.transform.position, job.Mortar.CoordinateData.GetVec3("mortar_coordinate_target", Vector3.zero))); return result.ToArray(); } }
+        internal static Vector3[] LocalFocuses { get { var result = new List<Vector3>(); if (Instance) foreach (var job in Instance._jobs) if (job.Mortar && job.Mortar.CoordinateData != null) result.AddRange(MortarCoordinateGrid.Focuses(job.Mortar.transform.position, job.Mortar.CoordinateData.GetVec3(MortarLogic.CoordinateTargetKey, Vector3.zero))); return result.ToArray(); } }
         private void Awake() => Instance = this;
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace MortarMod
             var zdo = job.Mortar.CoordinateData;
             // A job whose mortar is now controlled by another session is dropped without a message
             // and without cancelling, since this client no longer owns it.
-            if (zdo == null || zdo.GetLong("mortar_coordinate_controller", 0L) != ZDOMan.GetSessionID()) return false;
+            if (zdo == null || zdo.GetLong(MortarLogic.CoordinateControllerKey, 0L) != ZDOMan.GetSessionID()) return false;
             if (Time.time >= job.HeartbeatAt)
             {
                 // A failed refresh keeps the job and retries next frame, because the heartbeat
@@ -266,19 +266,19 @@ namespace MortarMod
                 if (!ids.Add(uid)) continue;
                 var zdo = ZDOMan.instance.GetZDO(uid);
                 var now = ZNet.instance.GetTimeSeconds();
-                var lease = zdo == null ? 0f : zdo.GetFloat("mortar_coordinate_lease", 0f);
+                var lease = zdo == null ? 0f : zdo.GetFloat(MortarLogic.CoordinateLeaseKey, 0f);
                 // An entry counts only if its object is a mortar controlled by that same peer and
                 // its lease is finite and expires within the next 20 seconds. A stale lease, or
                 // one set too far ahead, is rejected.
-                if (zdo == null || zdo.GetPrefab() != "Mortar_Prefab".GetStableHashCode() || zdo.GetLong("mortar_coordinate_controller", 0L) != peer.m_uid ||
+                if (zdo == null || zdo.GetPrefab() != "Mortar_Prefab".GetStableHashCode() || zdo.GetLong(MortarLogic.CoordinateControllerKey, 0L) != peer.m_uid ||
                     float.IsNaN(lease) || float.IsInfinity(lease) || lease <= now || lease > now + 20d)
                     continue;
-                var origin = zdo.GetVec3("mortar_coordinate_origin", Vector3.zero);
-                var target = zdo.GetVec3("mortar_coordinate_target", Vector3.zero);
+                var origin = zdo.GetVec3(MortarLogic.CoordinateOriginKey, Vector3.zero);
+                var target = zdo.GetVec3(MortarLogic.CoordinateTargetKey, Vector3.zero);
                 // If the grid size is not stored, 100 cells are assumed. The target must lie
                 // inside the stored grid.
-                if (!MortarCoordinateGrid.Contains(origin, target, zdo.GetInt("mortar_coordinate_cells",
-                    100)))
+                if (!MortarCoordinateGrid.Contains(origin, target, zdo.GetInt(MortarLogic.CoordinateCellsKey,
+                    MortarCoordinateGrid.Cells)))
                     continue;
                 result.AddRange(MortarCoordinateGrid.Focuses(zdo.GetPosition(), target));
             }

@@ -138,9 +138,9 @@ namespace MortarMod {
             _count.text = queue.Count + " / " + capacity;
             // The count label stays 33 units above the top slot whatever the slot count is.
             _count.rectTransform.anchoredPosition = new Vector2(0f, firstY + 33f);
-            _panel.sizeDelta = new Vector2(48f, displayed * 45f + 22f);
+            _panel.sizeDelta = new Vector2(48f, displayed * step + 22f);
 
-            for (int i = 0; i < 8; i++) {
+            for (int i = 0; i < AmmoQueue.MaxCapacity; i++) {
                 _slots[i].gameObject.SetActive(i < displayed);
                 _slots[i].rectTransform.anchoredPosition = new Vector2(0f, firstY - i * step);
                 ItemDrop.ItemData item = i < queue.Count ? AmmoCatalog.GetItem(queue[i]) : null;
@@ -225,9 +225,9 @@ namespace MortarMod {
             _count.rectTransform.anchoredPosition = new Vector2(0f, 108f);
 
             // Eight slots are the hard cap; unused child objects remain inactive.
-            _slots = new Image[8];
-            _icons = new Image[8];
-            for (int i = 0; i < 8; i++) {
+            _slots = new Image[AmmoQueue.MaxCapacity];
+            _icons = new Image[AmmoQueue.MaxCapacity];
+            for (int i = 0; i < AmmoQueue.MaxCapacity; i++) {
                 RectTransform slot = Rect("Slot" + (i + 1), _panel);
                 slot.sizeDelta = new Vector2(42f, 42f);
                 slot.anchoredPosition = new Vector2(0f, 75f - i * 45f);

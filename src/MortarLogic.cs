@@ -564,7 +564,7 @@ namespace MortarMod
                 return false;
             }
 
-            var gravity = FirstPerson ? 9.81f : MortarBallistics.Gravity(projectile.GetComponent<Projectile>());
+            var gravity = FirstPerson ? MortarDirectBallistics.Gravity : MortarBallistics.Gravity(projectile.GetComponent<Projectile>());
             if (FirstPerson)
             {
                 _articulation.AimAlong(_directDirection, true);
@@ -579,7 +579,7 @@ namespace MortarMod
             float travelTime;
             if (FirstPerson)
             {
-                velocity = _directDirection * 42f;
+                velocity = _directDirection * MortarDirectBallistics.Speed;
                 // The target passed in is overwritten by the predicted impact. The area check is
                 // then repeated because the predicted point can lie outside the area checked
                 // earlier.
@@ -800,8 +800,8 @@ namespace MortarMod
 
         internal int AmmoCapacity { get { RefreshSupport(false); return _supportCapacity; } }
         internal int CoordinateCells { get { RefreshSupport(true); return _supportCells; } }
-        private int _supportCapacity = 5;
-        private int _supportCells = 100;
+        private int _supportCapacity = AmmoQueue.Capacity;
+        private int _supportCells = MortarCoordinateGrid.Cells;
         private readonly List<Piece> _supportPieces = new List<Piece>();
         private readonly List<Container> _supplyBarrels = new List<Container>();
         private void RefreshSupport(bool force)
@@ -819,7 +819,7 @@ namespace MortarMod
             var barrels = 0;
             foreach (var piece in _supportPieces)
             {
-                if (!piece || Vector3.Distance(piece.transform.position, transform.position) > 10f) { continue; }
+                if (!piece || Vector3.Distance(piece.transform.position, transform.position) > MortarSupportRules.Radius) { continue; }
                 var view = piece.GetComponent<ZNetView>();
                 if (!view || !view.IsValid()) { continue; }
                 var prefab = view.GetZDO().GetPrefab();
@@ -861,7 +861,7 @@ namespace MortarMod
         internal void TakeSupply(Container container)
         {
             if (!container || !container.IsOwner() || container.IsInUse() || !_nview || !_nview.IsValid() || !_nview.IsOwner()
-                || _coordinateSalvo || _cooldown > 0f || Vector3.Distance(transform.position, container.transform.position) > 10f)
+                || _coordinateSalvo || _cooldown > 0f || Vector3.Distance(transform.position, container.transform.position) > MortarSupportRules.Radius)
             {
                 return;
             }
@@ -961,7 +961,7 @@ namespace MortarMod
             {
                 // Marks the player as operating for 3 network seconds, and the mark is renewed
                 // every 0.5 s while control lasts.
-                view.GetZDO().Set("mortar_operator_until_v1", (long)ZNet.instance.GetTimeSeconds() + 3L);
+                view.GetZDO().Set(MortarOperatorSafety.LeaseKey, (long)ZNet.instance.GetTimeSeconds() + 3L);
             }
         }
 
@@ -971,7 +971,7 @@ namespace MortarMod
             if (_operator)
             {
                 var view = _operator.GetComponent<ZNetView>();
-                if (view && view.IsValid() && view.IsOwner()) { view.GetZDO().Set("mortar_operator_until_v1", 0L); }
+                if (view && view.IsValid() && view.IsOwner()) { view.GetZDO().Set(MortarOperatorSafety.LeaseKey, 0L); }
                 if (view && view.IsValid() && _operatorAnchor && _operator.IsAttached()) { _operator.AttachStop(); }
             }
             _operator = null;
@@ -992,7 +992,7 @@ namespace MortarMod
             SyncOperatorSeat();
             // Direct fire always predicts with 42 m/s muzzle speed and standard gravity, and the
             // result updates both the target and whether the shot is ready.
-            _directReady = PredictDirect(_articulation.Muzzle.position, _directDirection * 42f, 9.81f, out _target, out _);
+            _directReady = PredictDirect(_articulation.Muzzle.position, _directDirection * MortarDirectBallistics.Speed, MortarDirectBallistics.Gravity, out _target, out _);
         }
 
         /// <summary>Restores this mortar's saved arc as the player's first-person view.</summary>
@@ -1055,9 +1055,9 @@ namespace MortarMod
                 var current = MortarDirectBallistics.Position(start, velocity, gravity, time);
                 var horizontal = current - transform.position;
                 horizontal.y = 0f;
-                // 40000 is MaxRange squared (200 m), so an arc that leaves the 200 m horizontal
-                // circle reports a miss, with its impact clamped back onto the circle.
-                if (horizontal.sqrMagnitude > 40000f)
+                // An arc that leaves the horizontal MaxRange (200 m) circle reports a miss, with its
+                // impact clamped back onto the circle.
+                if (horizontal.sqrMagnitude > MaxRange * MaxRange)
                 {
                     impact = ClampTarget(current);
                     return false;

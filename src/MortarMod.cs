@@ -249,7 +249,7 @@ namespace MortarMod
     static class MortarStreaming
     {
         const string FocusKey = "MortarMod.Focus";
-        const string CoordinateKey = "MortarMod.Coordinate";
+        const string CoordinateKey = MortarCoordinateMode.MissionKey;
         const string FocusPositionKey = "mortar_focus_position";
         const string FocusExpiryKey = "mortar_focus_expiry";
         internal const int FocusNearZones = 2;

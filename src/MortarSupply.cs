@@ -11,8 +11,8 @@ internal static class MortarSupportRules
     /// Capacity is 8 with at least one barrel, else 5; cells are 150 with at least one table, else
     /// 100.
     /// </summary>
-    internal static int Capacity(int barrels) { return barrels > 0 ? 8 : 5; }
-    internal static int Cells(int tables) { return tables > 0 ? 150 : 100; }
+    internal static int Capacity(int barrels) { return barrels > 0 ? AmmoQueue.MaxCapacity : AmmoQueue.Capacity; }
+    internal static int Cells(int tables) { return tables > 0 ? MortarCoordinateGrid.ExtendedCells : MortarCoordinateGrid.Cells; }
 }
 
 // Контейнер может принадлежать другому клиенту. Тогда запрашивается владение его ZDO,
