@@ -493,10 +493,9 @@ namespace MortarMod
                 {
                     var amount = Mathf.Min(count, Mathf.Max(1, item.m_shared.m_maxStackSize));
                     item.m_stack = amount;
-                    // Drops at 1.5 m above the mortar, reusing the Cooldown value as the height.
-                    // If a drop fails, the loop stops and the count left over is kept for a later
-                    // try.
-                    if (!ItemDrop.DropItem(item, amount, transform.position + Vector3.up * Cooldown, Quaternion.identity))
+                    // Drops at 1.5 m above the mortar. If a drop fails, the loop stops and the
+                    // count left over is kept for a later try.
+                    if (!ItemDrop.DropItem(item, amount, transform.position + Vector3.up * 1.5f, Quaternion.identity))
                     {
                         break;
                     }
