@@ -83,10 +83,10 @@ public sealed class MortarRangeGraphic : MaskableGraphic
         for (int row = 0; row < rows; row++)
         {
             float bottom = Mathf.Lerp(rect.yMin, rect.yMax, row / (float)rows), top = Mathf.Lerp(rect.yMin, rect.yMax, (row + 1f) / rows);
-            MortarViewMath.RangeSpan(bottom, _center, _radius, rect.xMin, rect.xMax, out float a, out float b);
-            MortarViewMath.RangeSpan(top, _center, _radius, rect.xMin, rect.xMax, out float c, out float d);
-            Quad(mesh, new Vector2(rect.xMin, bottom), new Vector2(rect.xMin, top), new Vector2(c, top), new Vector2(a, bottom), band);
-            Quad(mesh, new Vector2(b, bottom), new Vector2(d, top), new Vector2(rect.xMax, top), new Vector2(rect.xMax, bottom), band);
+            MortarViewMath.RangeSpan(bottom, _center, _radius, rect.xMin, rect.xMax, out float bottomLeft, out float bottomRight);
+            MortarViewMath.RangeSpan(top, _center, _radius, rect.xMin, rect.xMax, out float topLeft, out float topRight);
+            Quad(mesh, new Vector2(rect.xMin, bottom), new Vector2(rect.xMin, top), new Vector2(topLeft, top), new Vector2(bottomLeft, bottom), band);
+            Quad(mesh, new Vector2(bottomRight, bottom), new Vector2(topRight, top), new Vector2(rect.xMax, top), new Vector2(rect.xMax, bottom), band);
         }
     }
 

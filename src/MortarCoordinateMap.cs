@@ -133,13 +133,13 @@ public sealed class MortarCoordinateMap : MonoBehaviour
         _legend.rectTransform.anchoredPosition = new Vector2(10f, -_size * .5f - 25f);
         _help.rectTransform.sizeDelta = new Vector2(_size + 100f, 64f);
         _help.rectTransform.anchoredPosition = new Vector2(10f, -_size * .5f - 73f);
-        var pr = (RectTransform)_precision.transform;
-        var dr = (RectTransform)_deferred.transform;
-        pr.sizeDelta = dr.sizeDelta = new Vector2(260f, 36f);
+        var precisionRect = (RectTransform)_precision.transform;
+        var deferredRect = (RectTransform)_deferred.transform;
+        precisionRect.sizeDelta = deferredRect.sizeDelta = new Vector2(260f, 36f);
         // The checkboxes sit to the right of the frame, centred 130 units past its edge plus a
         // 24-unit gap, i.e. half their 260-unit width.
-        pr.anchoredPosition = new Vector2(10f + _size * .5f + 24f + 130f, 8f - _size * .5f + 62f);
-        dr.anchoredPosition = pr.anchoredPosition + new Vector2(0f, -42f);
+        precisionRect.anchoredPosition = new Vector2(10f + _size * .5f + 24f + 130f, 8f - _size * .5f + 62f);
+        deferredRect.anchoredPosition = precisionRect.anchoredPosition + new Vector2(0f, -42f);
         var cell = _hoverColumn < 0 ? MortarText.Get("choose_cell") : MortarCoordinateGrid.Column(_hoverColumn) + (_hoverRow + 1);
         _legend.text = MortarText.Get("map_legend", cell, WorldSpan, MortarText.Get(HighPrecision ? "spread_precise" : "spread_normal"));
         _title.text = MortarText.Get("map_title");
@@ -263,12 +263,12 @@ public sealed class MortarCoordinateMap : MonoBehaviour
         var heavy = new Color(.08f, .13f, .08f, .9f);
         if (_hoverColumn >= 0)
         {
-            var c = MortarCoordinateGrid.Center(Vector3.zero, _hoverColumn, _hoverRow, Cells);
+            var cell = MortarCoordinateGrid.Center(Vector3.zero, _hoverColumn, _hoverRow, Cells);
             // The highlight is half a cell wide in high-precision mode and a full 20-unit square
             // otherwise, centred on the hovered cell.
-            var r = HighPrecision ? 5f : 10f;
-            Quad(vh, rect, (c.x - Pan.x - r) * pixels, (c.z - Pan.y - r) * pixels,
-                (c.x - Pan.x + r) * pixels, (c.z - Pan.y + r) * pixels,
+            var half = HighPrecision ? 5f : 10f;
+            Quad(vh, rect, (cell.x - Pan.x - half) * pixels, (cell.z - Pan.y - half) * pixels,
+                (cell.x - Pan.x + half) * pixels, (cell.z - Pan.y + half) * pixels,
                 new Color(1, .8f, .2f, .45f));
         }
 

@@ -166,8 +166,8 @@ namespace MortarMod
                 return false;
             }
             if (!job.Mortar.CoordinateBusy) { job.Mortar.CancelCoordinates(); Say(MortarText.Get("canceled", job.Cell)); return false; }
-            var launchBlocked = job.Mortar.AimCoordinates(out var waitingForReservation);
-            var ready = job.Schedule.Ready(ZNet.instance.GetTimeSeconds(), waitingForReservation, launchBlocked);
+            var aligned = job.Mortar.AimCoordinates(out var loaded);
+            var ready = job.Schedule.Ready(ZNet.instance.GetTimeSeconds(), loaded, aligned);
             if (ready && !job.Announced && job.Schedule.Deferred) Say(MortarText.Get("ready", job.Cell));
             // The flag follows readiness each frame, so the "ready" message repeats if readiness
             // is lost and then regained.
@@ -193,8 +193,8 @@ namespace MortarMod
         {
             if (!job.Mortar.RefreshCoordinates())
                 return false;
-            var launchBlocked = job.Mortar.AimCoordinates(out var waitingForReservation);
-            if (!job.Schedule.ShouldFire(ZNet.instance.GetTimeSeconds(), waitingForReservation, launchBlocked, trigger))
+            var aligned = job.Mortar.AimCoordinates(out var loaded);
+            if (!job.Schedule.ShouldFire(ZNet.instance.GetTimeSeconds(), loaded, aligned, trigger))
                 return false;
             try
             {

@@ -50,12 +50,12 @@ public sealed class MortarCoordinatePins : MonoBehaviour
             // alpha is 0.4.
             Color color = pin.m_ownerID == 0L ? Color.white : new Color(0.7f, 0.7f, 0.7f, 0.8f * fade);
             marker.Icon.color = color;
-            float s = pin.m_doubleSize ? 28f : 19f;
+            float pinSize = pin.m_doubleSize ? 28f : 19f;
             // Animated pins pulse between 0.6 and 1.0 of their size, for example 19 to between
             // 11.4 and 19.
             if (pin.m_animate)
-                s *= 0.8f + Mathf.Sin(Time.time * 5f) * 0.2f;
-            marker.Root.sizeDelta = new Vector2(s, s);
+                pinSize *= 0.8f + Mathf.Sin(Time.time * 5f) * 0.2f;
+            marker.Root.sizeDelta = new Vector2(pinSize, pinSize);
             // The check mark shows only when the pin prefab supplied a sprite.
             marker.Check.gameObject.SetActive(pin.m_checked && marker.Check.sprite);
             marker.Name.text = Localization.instance == null ? pin.m_name ?? "" : Localization.instance.Localize(pin.m_name ?? "");
@@ -91,43 +91,43 @@ public sealed class MortarCoordinatePins : MonoBehaviour
 
     private Marker Create(Minimap map)
     {
-        Marker m = new Marker();
-        m.Root = Rect("MapPin", transform);
-        m.Icon = m.Root.gameObject.AddComponent<Image>();
-        m.Icon.preserveAspect = true;
-        m.Icon.raycastTarget = false;
-        m.Check = Rect("Checked", m.Root).gameObject.AddComponent<Image>();
-        m.Check.rectTransform.anchorMin = Vector2.zero;
-        m.Check.rectTransform.anchorMax = Vector2.one;
-        m.Check.rectTransform.offsetMin = m.Check.rectTransform.offsetMax = Vector2.zero;
+        Marker marker = new Marker();
+        marker.Root = Rect("MapPin", transform);
+        marker.Icon = marker.Root.gameObject.AddComponent<Image>();
+        marker.Icon.preserveAspect = true;
+        marker.Icon.raycastTarget = false;
+        marker.Check = Rect("Checked", marker.Root).gameObject.AddComponent<Image>();
+        marker.Check.rectTransform.anchorMin = Vector2.zero;
+        marker.Check.rectTransform.anchorMax = Vector2.one;
+        marker.Check.rectTransform.offsetMin = marker.Check.rectTransform.offsetMax = Vector2.zero;
         // The check sprite is borrowed from the minimap pin prefab's "Checked" child when present.
         Transform checkedIcon = map.m_pinPrefab ? map.m_pinPrefab.transform.Find("Checked") : null;
         Image prefabCheck = checkedIcon ? checkedIcon.GetComponent<Image>() : null;
-        m.Check.sprite = prefabCheck ? prefabCheck.sprite : null;
-        m.Check.raycastTarget = false;
-        m.Check.preserveAspect = true;
-        m.Name = Rect("Name", m.Root).gameObject.AddComponent<TextMeshProUGUI>();
+        marker.Check.sprite = prefabCheck ? prefabCheck.sprite : null;
+        marker.Check.raycastTarget = false;
+        marker.Check.preserveAspect = true;
+        marker.Name = Rect("Name", marker.Root).gameObject.AddComponent<TextMeshProUGUI>();
         // Name text reuses the HUD hover-name font, so Hud.instance must exist when markers are
         // created.
-        m.Name.font = Hud.instance.m_hoverName.font;
-        m.Name.fontSharedMaterial = Hud.instance.m_hoverName.fontSharedMaterial;
-        m.Name.fontSize = 11f;
-        m.Name.richText = false;
-        m.Name.alignment = TextAlignmentOptions.Top;
-        m.Name.rectTransform.anchorMin = m.Name.rectTransform.anchorMax = new Vector2(0.5f, 0f);
-        m.Name.rectTransform.pivot = new Vector2(0.5f, 1f);
-        m.Name.rectTransform.anchoredPosition = new Vector2(0f, -2f);
-        m.Name.rectTransform.sizeDelta = new Vector2(150f, 32f);
-        m.Name.raycastTarget = false;
-        return m;
+        marker.Name.font = Hud.instance.m_hoverName.font;
+        marker.Name.fontSharedMaterial = Hud.instance.m_hoverName.fontSharedMaterial;
+        marker.Name.fontSize = 11f;
+        marker.Name.richText = false;
+        marker.Name.alignment = TextAlignmentOptions.Top;
+        marker.Name.rectTransform.anchorMin = marker.Name.rectTransform.anchorMax = new Vector2(0.5f, 0f);
+        marker.Name.rectTransform.pivot = new Vector2(0.5f, 1f);
+        marker.Name.rectTransform.anchoredPosition = new Vector2(0f, -2f);
+        marker.Name.rectTransform.sizeDelta = new Vector2(150f, 32f);
+        marker.Name.raycastTarget = false;
+        return marker;
     }
 
     private static RectTransform Rect(string name, Transform parent)
     {
-        RectTransform r = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-        r.SetParent(parent, false);
-        r.pivot = r.anchorMin = r.anchorMax = new Vector2(0.5f, 0.5f);
-        return r;
+        RectTransform rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+        rect.SetParent(parent, false);
+        rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
+        return rect;
     }
 
     private sealed class Marker

@@ -58,32 +58,32 @@ namespace MortarMod {
             if (!_root)
                 return;
             _root.gameObject.SetActive(true);
-            bool directShooting = MortarLogic.ActiveMortar;
+            bool aiming = MortarLogic.ActiveMortar;
             // Close aiming swaps the darkened edge and overhead map for the centre sight; the two
             // views are never shown together.
-            bool close = directShooting && MortarLogic.ActiveMortar.FirstPerson;
-            _vignette.gameObject.SetActive(directShooting && !close);
-            bool chatOpen = InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible()
+            bool close = aiming && MortarLogic.ActiveMortar.FirstPerson;
+            _vignette.gameObject.SetActive(aiming && !close);
+            bool overlayOpen = InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible()
                 || Minimap.IsOpen() || TextInput.IsVisible() || (Chat.instance && Chat.instance.HasFocus());
-            UpdateAimMap(directShooting && !close && !chatOpen);
-            _sight.gameObject.SetActive(close && !chatOpen);
+            UpdateAimMap(aiming && !close && !overlayOpen);
+            _sight.gameObject.SetActive(close && !overlayOpen);
 
             GameObject hovered = Player.m_localPlayer.GetHoverObject();
-            MortarLogic target = hovered
+            MortarLogic mortar = hovered
                 ? hovered.GetComponentInParent<MortarLogic>()
                 : null;
             // While aiming, the queue follows the active mortar even when the crosshair hovers
             // something else.
-            if (directShooting)
-                target = MortarLogic.ActiveMortar;
-            _panel.gameObject.SetActive(target && !chatOpen);
-            if (!target || chatOpen) {
+            if (aiming)
+                mortar = MortarLogic.ActiveMortar;
+            _panel.gameObject.SetActive(mortar && !overlayOpen);
+            if (!mortar || overlayOpen) {
                 RestoreHover();
                 return;
             }
 
             Vector2 screen;
-            if (directShooting) {
+            if (aiming) {
                 // When aiming, the queue is pinned at the left edge, 9% of screen width and half
                 // height, instead of following the mortar.
                 screen = new Vector2(Screen.width * 0.09f, Screen.height * 0.5f);
@@ -95,7 +95,7 @@ namespace MortarMod {
                     RestoreHover();
                     return;
                 }
-                Vector3 above = camera.WorldToScreenPoint(target.transform.position + Vector3.up * 0.7f);
+                Vector3 above = camera.WorldToScreenPoint(mortar.transform.position + Vector3.up * 0.7f);
                 // A negative or zero depth means the point is behind the camera, where the
                 // projected x and y would be mirrored.
                 if (above.z <= 0f) {
@@ -117,7 +117,7 @@ namespace MortarMod {
             RectTransformUtility.ScreenPointToLocalPointInRectangle(_root, screen, uiCamera, out Vector2 local);
             _panel.anchoredPosition = local;
 
-            AmmoQueue queue = target.GetQueue();
+            AmmoQueue queue = mortar.GetQueue();
             // The vanilla slot sprite may not exist yet, so the lookup is retried at most once a
             // second until it is found.
             if (!_slots[0].sprite && Time.time >= _spriteRetryAt) {
@@ -126,7 +126,7 @@ namespace MortarMod {
                 foreach (Image slot in _slots)
                     slot.sprite = slotSprite;
             }
-            int capacity = target.AmmoCapacity;
+            int capacity = mortar.AmmoCapacity;
             // A queue longer than the capacity still shows every queued item, up to the eight
             // slots that exist.
             int displayed = Mathf.Max(capacity, queue.Count);

@@ -984,8 +984,8 @@ namespace MortarMod
             var yaw = Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg;
             // Pitch is limited to between -15° and 65° before the direction is rebuilt from yaw
             // and pitch.
-            var reach = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(look.y, -1f, 1f)) * Mathf.Rad2Deg, -15f, 65f);
-            _directDirection = Quaternion.Euler(-reach, yaw, 0f) * Vector3.forward;
+            var pitch = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(look.y, -1f, 1f)) * Mathf.Rad2Deg, -15f, 65f);
+            _directDirection = Quaternion.Euler(-pitch, yaw, 0f) * Vector3.forward;
             SaveDirectLook(false);
             _articulation.AimAlong(_directDirection);
             SyncOperatorSeat();
@@ -1012,8 +1012,8 @@ namespace MortarMod
             player.SetLookDir(new Vector3(saved.x, 0f, saved.z), 0f);
             player.SetMouseLook(new Vector2(0f, Mathf.Asin(Mathf.Clamp(saved.y, -1f, 1f)) * Mathf.Rad2Deg));
             var yaw = Mathf.Atan2(saved.x, saved.z) * Mathf.Rad2Deg;
-            var reach = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(saved.y, -1f, 1f)) * Mathf.Rad2Deg, -15f, 65f);
-            _directDirection = Quaternion.Euler(-reach, yaw, 0f) * Vector3.forward;
+            var pitch = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(saved.y, -1f, 1f)) * Mathf.Rad2Deg, -15f, 65f);
+            _directDirection = Quaternion.Euler(-pitch, yaw, 0f) * Vector3.forward;
             _articulation.AimAlong(_directDirection, true);
         }
 
@@ -1065,10 +1065,10 @@ namespace MortarMod
                 // Casts along each tick's chord on layer mask -5, with triggers ignored, and keeps
                 // the nearest hit that is neither part of this mortar nor the operator. At most 64
                 // hits per segment are seen because the buffer is shared.
-                var picks = Physics.RaycastNonAlloc(previous, segment.normalized, _directHits, segment.magnitude, -5, QueryTriggerInteraction.Ignore);
+                var hits = Physics.RaycastNonAlloc(previous, segment.normalized, _directHits, segment.magnitude, -5, QueryTriggerInteraction.Ignore);
                 var nearest = float.MaxValue;
                 var nearestPoint = current;
-                for (var i = 0; i < picks; ++i)
+                for (var i = 0; i < hits; ++i)
                 {
                     var collider = _directHits[i].collider;
                     if (collider && !collider.transform.IsChildOf(transform)

@@ -208,11 +208,11 @@ namespace MortarMod
                     for (var i = 0; i < lods.Length; i++) thresholds[i] = lods[i].screenRelativeTransitionHeight;
                     Originals.Add(group, new OriginalLod { Thresholds = thresholds, Enabled = group.enabled });
                 }
-                var hidden = lods.Length - 1;
+                var last = lods.Length - 1;
                 // Pushes the last LOD's cutoff down to 0.001 of screen height, so the creature
                 // stays drawn even when it is far off and small. SetLODs is only called when the
                 // value actually changes.
-                if (lods[hidden].screenRelativeTransitionHeight > .001f) { lods[hidden].screenRelativeTransitionHeight = .001f; group.SetLODs(lods); }
+                if (lods[last].screenRelativeTransitionHeight > .001f) { lods[last].screenRelativeTransitionHeight = .001f; group.SetLODs(lods); }
                 group.enabled = true;
             }
             Removed.Clear();

@@ -15,8 +15,8 @@ internal static class MortarModelColliders
 
     private static void Ensure(GameObject prefab, Vector3 center, Vector3 size)
     {
-        foreach (BoxCollider c in prefab.GetComponents<BoxCollider>())
-            if ((c.center - center).sqrMagnitude < 0.000001f && (c.size - size).sqrMagnitude < 0.000001f && !c.isTrigger)
+        foreach (BoxCollider existing in prefab.GetComponents<BoxCollider>())
+            if ((existing.center - center).sqrMagnitude < 0.000001f && (existing.size - size).sqrMagnitude < 0.000001f && !existing.isTrigger)
                 return;
         BoxCollider collider = prefab.AddComponent<BoxCollider>();
         collider.center = center;

@@ -59,18 +59,18 @@ internal static class MortarAudioAssets
         }
         // The cloned prefab may contain a "scifisound" child, which is disabled so only the
         // original sound plays.
-        Transform jotunn = clone.transform.Find("scifisound");
-        if (jotunn)
-            jotunn.gameObject.SetActive(false);
-        foreach (ZSFX z in clone.GetComponentsInChildren<ZSFX>(true))
+        Transform scifiSound = clone.transform.Find("scifisound");
+        if (scifiSound)
+            scifiSound.gameObject.SetActive(false);
+        foreach (ZSFX sfx in clone.GetComponentsInChildren<ZSFX>(true))
         {
             // Volume is scaled by the factor and pitch is lowered slightly, so the clone sounds
             // heavier than its source.
-            z.m_minVol *= volume;
-            z.m_maxVol *= volume;
-            z.m_minPitch *= 0.9f;
-            z.m_maxPitch *= 0.95f;
-            z.m_useVibration = false;
+            sfx.m_minVol *= volume;
+            sfx.m_maxVol *= volume;
+            sfx.m_minPitch *= 0.9f;
+            sfx.m_maxPitch *= 0.95f;
+            sfx.m_useVibration = false;
         }
         PrefabManager.Instance.AddPrefab(clone);
         return clone;
@@ -84,9 +84,9 @@ internal static class MortarAudioAssets
         if (originals == null)
             originals = new EffectList.EffectData[0];
         List<EffectList.EffectData> list = new List<EffectList.EffectData>(originals);
-        foreach (GameObject s in sounds)
-            if (s)
-                list.Add(new EffectList.EffectData { m_prefab = s, m_enabled = true });
+        foreach (GameObject sound in sounds)
+            if (sound)
+                list.Add(new EffectList.EffectData { m_prefab = sound, m_enabled = true });
         return new EffectList { m_effectPrefabs = list.ToArray() };
     }
 }

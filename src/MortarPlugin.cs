@@ -119,8 +119,8 @@ namespace MortarMod
                 // one gets 400.
                 if (!mortar.GetComponent<WearNTear>())
                 {
-                    WearNTear wnt = mortar.AddComponent<WearNTear>();
-                    wnt.m_health = 400f;
+                    WearNTear wear = mortar.AddComponent<WearNTear>();
+                    wear.m_health = 400f;
                 }
 
                 MortarModelColliders.Prepare(mortar);

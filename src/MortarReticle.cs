@@ -35,11 +35,11 @@ public sealed class MortarReticle : MonoBehaviour
 
     private LineRenderer Renderer(string name, float width, Color color)
     {
-        LineRenderer r = new GameObject(name).AddComponent<LineRenderer>();
-        r.transform.SetParent(transform, false); r.sharedMaterial = _material; r.useWorldSpace = true;
-        r.startWidth = r.endWidth = width; r.startColor = r.endColor = color;
-        r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false;
-        return r;
+        LineRenderer line = new GameObject(name).AddComponent<LineRenderer>();
+        line.transform.SetParent(transform, false); line.sharedMaterial = _material; line.useWorldSpace = true;
+        line.startWidth = line.endWidth = width; line.startColor = line.endColor = color;
+        line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; line.receiveShadows = false;
+        return line;
     }
 
     internal void Draw(Vector3 target, Camera camera)
@@ -50,15 +50,15 @@ public sealed class MortarReticle : MonoBehaviour
         {
             for (int i = 0; i < arc.Points.Length; i++)
             {
-                Vector3 p = target + new Vector3(arc.Offsets[i].x, 0, arc.Offsets[i].y);
-                p.y = MortarSurface.GetHeight(p, true);
-                float depth = Mathf.Max(1, Vector3.Dot(p - camera.transform.position, camera.transform.forward));
+                Vector3 point = target + new Vector3(arc.Offsets[i].x, 0, arc.Offsets[i].y);
+                point.y = MortarSurface.GetHeight(point, true);
+                float depth = Mathf.Max(1, Vector3.Dot(point - camera.transform.position, camera.transform.forward));
                 float pixel = 2 * depth * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * .5f) / Mathf.Max(1, camera.pixelHeight);
                 // Lift the line about two pixels above the terrain, more when
                 // the camera looks steeply down.
                 float horizontal = Mathf.Max(.2f, Vector3.ProjectOnPlane(Vector3.up, camera.transform.forward).magnitude);
-                p.y += Mathf.Max(.03f, pixel * 2f / horizontal);
-                arc.Points[i] = p;
+                point.y += Mathf.Max(.03f, pixel * 2f / horizontal);
+                arc.Points[i] = point;
             }
             arc.Glow.SetPositions(arc.Points); arc.Core.SetPositions(arc.Points);
         }

@@ -20,9 +20,9 @@ internal static class MortarShotAudio
         GameObject source = PrefabManager.Instance.GetPrefab("sfx_bombdynamite_fuse");
         if (!source)
         {
-            GameObject fuse = PrefabManager.Instance.GetPrefab("bombdynamite_projectile");
-            if (fuse)
-                foreach (ZSFX sound in fuse.GetComponentsInChildren<ZSFX>(true))
+            GameObject dynamite = PrefabManager.Instance.GetPrefab("bombdynamite_projectile");
+            if (dynamite)
+                foreach (ZSFX sound in dynamite.GetComponentsInChildren<ZSFX>(true))
                     if (sound.gameObject.name == "sfx_bombdynamite_fuse")
                     {
                         source = sound.gameObject;
