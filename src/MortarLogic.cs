@@ -152,8 +152,7 @@ namespace MortarMod
             // combined input still moves at most 20 m per second.
             var movement = (side * strafe + forward * distance) * (20f * Time.deltaTime);
             movement = Vector3.ClampMagnitude(movement, 20f * Time.deltaTime);
-            var target = ClampTarget(_target + movement);
-            _target = target;
+            _target = ClampTarget(_target + movement);
             _target.y = MortarSurface.GetHeight(_target);
             _viewDirection = MortarViewMath.Heading(_viewDirection, _target - transform.position, Time.deltaTime);
             if (_articulation) { _articulation.AimAt(_target, GetAimGravity()); }
